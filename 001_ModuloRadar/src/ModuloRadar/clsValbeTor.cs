@@ -135,10 +135,6 @@ namespace ModuloRadar
                     code = System.Net.HttpStatusCode.OK;
                 }
 
-                // Drops the base64 copy from the array; the background thread still reads slot 2
-                // from the same array, so it may see null if it starts after this line.
-                sDados[2] = null;
-
             }
             catch (Exception ex)
             {
@@ -213,7 +209,7 @@ namespace ModuloRadar
         /// Retry loop: every .flu file is resent, newest name first, with 250 ms between files and
         /// about a second between scans; runs until bSair is true.
         /// </summary>
-        void enviaMw()
+        public void enviaMw()
         {
             string sPath = ConfigurationManager.AppSettings["OffLineMW"] + @"\OffLineMW";
             string sVlLog = "";

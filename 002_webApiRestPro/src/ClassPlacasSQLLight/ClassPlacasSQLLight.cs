@@ -469,7 +469,8 @@ namespace ClassPlacasSQLLight
                         Placas placa = new Placas();
                         placa.Placa = sPlaca;
                         placa.DatCadastro = DateTime.Now;
-                        Add(placa);
+                        placa.DatFinal = DateTime.MaxValue;
+                        AddV2(placa);
                         return "1";
                     }
                     return "0";
@@ -684,8 +685,8 @@ namespace ClassPlacasSQLLight
 
                 //retorna a lista de placas do equipamento
                 string responseMSG = requisicao.BasicPost(url, jsonList);
-                // Any response text containing "-1" is returned unchanged as the result.
-                if (responseMSG.Contains("-1"))
+                // A failed request ("-1" or "-1:" plus the error) is returned unchanged as the result.
+                if (responseMSG.StartsWith("-1"))
                     return responseMSG;
 
                 Result lista = JsonConvert.DeserializeObject<Result>(responseMSG);

@@ -8,6 +8,7 @@ namespace webApiRestPro
         public static void Register(HttpConfiguration config)
         {
             // Web API configuration and services
+            config.Formatters.Add(new WebApiMvc4.TextMediaTypeFormatter());
 
             // Web API routes
             config.MapHttpAttributeRoutes();

@@ -11,7 +11,6 @@ using System.Web;
 using System.Web.Http;
 using webApiRestPro.Services;
 using webApiRestTorvotia;
-using webApiRestTorvotia.ClassFourSmart;
 
 namespace FileUpload.Controllers
 {

@@ -1,4 +1,4 @@
-using ApiAntenaRest.Models;
+using webtnw;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -58,7 +58,7 @@ namespace WebServiceAntena.Controllers
                 {
                     DataSet dsRet = new DataSet();
 
-                    dsRet = cmdBD.Excsel("PPSeTag", tag);
+                    dsRet = cmdBD.Execsel("PPSeTag", tag);
                     if (cmdBD.SError == null)
                     {
                         // Utiliza uma DataTableReader para percorrer os resultados

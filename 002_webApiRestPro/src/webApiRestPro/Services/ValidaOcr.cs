@@ -15,7 +15,7 @@ namespace webApiRestPro.Services
     public class ValidaOcr
     {
         #region declaração das variaveis
-        fenvobex.ClasseDml cmd = new fenvobex.ClasseDml();
+        webtnw.ClasseDml cmd = new webtnw.ClasseDml();
 
         /// <summary>
         /// Switch para pegar se afere pelo banco ou pelo sqlite local
