@@ -13,7 +13,7 @@ for p in "$run"/*.pid; do [ -f "$p" ] && { kill "$(cat "$p")" 2>/dev/null || tru
 dotnet build "$site/webApiRestPro.csproj" -nologo -v q
 dotnet build "$top/stubs/Servidores/Servidores.csproj" -nologo -v q
 bash "$top/stubs/mariadb.sh"
-mkdir -p "$site/App_Data/OffLineMW" "$site/App_Data/Json/Logs" "$site/App_Data/Teste"
+mkdir -p /tmp/backend/OffLineMW /tmp/backend/Json/Logs /tmp/backend/Teste
 
 setsid dotnet "$top/stubs/Servidores/bin/Debug/net10.0/Servidores.dll" http://127.0.0.1:8090 "$top/stubs/Servidores/placas.txt" \
   >"$run/servidores.log" 2>&1 & echo $! >"$run/servidores.pid"

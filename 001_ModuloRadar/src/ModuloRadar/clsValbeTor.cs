@@ -211,7 +211,7 @@ namespace ModuloRadar
         /// </summary>
         public void enviaMw()
         {
-            string sPath = ConfigurationManager.AppSettings["OffLineMW"] + @"\OffLineMW";
+            string sPath = Path.Combine(ConfigurationManager.AppSettings["OffLineMW"], "OffLineMW");
             string sVlLog = "";
             string sFuso = ConfigurationManager.AppSettings["Fuso"].ToString();
 

@@ -63,7 +63,7 @@ namespace webApiRestPro.Controllers
                                 // Folder is prefix + "_" + equipamento, then a subfolder named
                                 // after the date with dashes turned to underscores, e.g.
                                 // "D:\Inf\Foto_RD01\2023_05_10".
-                                string sNomeImagem = sPathInfracao + "_" + value.equipamento + "\\" + value.data.Replace("-", "_");
+                                string sNomeImagem = sPathInfracao + "_" + value.equipamento + Path.DirectorySeparatorChar + value.data.Replace("-", "_");
                                 // equipamento and data come from the request body, so a value
                                 // holding ".." or a rooted path could leave the base folder; the
                                 // check is made before any directory is created.
@@ -85,7 +85,7 @@ namespace webApiRestPro.Controllers
                                 // File name joins equipamento, date without dashes, time without
                                 // colons, faixa and sequencia. Example: "RD01", "2023-05-10",
                                 // "14:03:22", "2", 7 gives "RD01202305101403222" + "7.jpg".
-                                sNomeImagem = sNomeImagem + "\\" + value.equipamento + value.data.Replace("-", "") +
+                                sNomeImagem = sNomeImagem + Path.DirectorySeparatorChar + value.equipamento + value.data.Replace("-", "") +
                                     value.hora.Replace(":", "") + value.faixa + value.sequencia.ToString() + ".jpg";
                                 // The file name also carries request fields, so it is checked
                                 // again against its own folder; both checks must pass before the
@@ -359,9 +359,9 @@ namespace webApiRestPro.Controllers
                     if (sDir == "") return;
                     DateTime dt = Convert.ToDateTime(value.data + " " + value.hora);
 
-                    sDir = sDir + "\\" + dt.ToString("yyyyMM") + "\\";
+                    sDir = sDir + Path.DirectorySeparatorChar + dt.ToString("yyyyMM") + Path.DirectorySeparatorChar;
 
-                    string sArquivo = sDir + "\\" + value.equipamento + "-" + dt.ToString("yyyy_MM") + "-" + value.faixa + ".jpg";
+                    string sArquivo = sDir + Path.DirectorySeparatorChar + value.equipamento + "-" + dt.ToString("yyyy_MM") + "-" + value.faixa + ".jpg";
                     // equipamento and faixa come from the request, so the name must stay inside
                     // the month folder before anything is created.
                     if (!dentroDaPasta(sDir, sArquivo)) return;
@@ -530,10 +530,10 @@ namespace webApiRestPro.Controllers
         /// </summary>
         private static bool dentroDaPasta(string sBase, string sCaminho)
         {
-            string sRaiz = Path.GetFullPath(string.IsNullOrEmpty(sBase) ? "." : sBase);
+            string sRaiz = Path.GetFullPath(string.IsNullOrEmpty(sBase) ? "." : sBase.Replace('\\', Path.DirectorySeparatorChar));
             if (!sRaiz.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 sRaiz += Path.DirectorySeparatorChar;
-            return Path.GetFullPath(sCaminho).StartsWith(sRaiz, StringComparison.OrdinalIgnoreCase);
+            return Path.GetFullPath(sCaminho.Replace('\\', Path.DirectorySeparatorChar)).StartsWith(sRaiz, StringComparison.OrdinalIgnoreCase);
         }
 
     }

@@ -115,8 +115,6 @@ namespace webApiRestPro.Controllers
 
                                         new System.Threading.Thread(() => gravaArquivoJ(sNome, sJson))
                                         { Priority = System.Threading.ThreadPriority.Normal, IsBackground = true }.Start();
-
-                                        sNome = null;
                                     }
                                 }
                                 else
@@ -147,8 +145,6 @@ namespace webApiRestPro.Controllers
 
                                             new System.Threading.Thread(() => gravaArquivoJ(sNome, sJson))
                                             { Priority = System.Threading.ThreadPriority.Normal, IsBackground = true }.Start();
-
-                                            sNome = null;
                                         }
                                     }
                                     else
@@ -215,8 +211,6 @@ namespace webApiRestPro.Controllers
                                     ValidaDados.checaLog("Json : " + sNome);
                                     new System.Threading.Thread(() => gravaArquivoJ(sNome, sJson))
                                     { Priority = System.Threading.ThreadPriority.Normal, IsBackground = true }.Start();
-
-                                    sNome = null;
                                 }
                                 catch {}
                             }
@@ -314,12 +308,12 @@ namespace webApiRestPro.Controllers
                         return;
 
                     DateTime dt = Convert.ToDateTime(value.data + " " + value.hora);
-                    sDir += "\\" + dt.ToString("yyyyMM") + "\\";
+                    sDir += Path.DirectorySeparatorChar + dt.ToString("yyyyMM") + Path.DirectorySeparatorChar;
 
                     if (!Directory.Exists(sDir))
                         Directory.CreateDirectory(sDir);
 
-                    string sArq = sDir + "\\" + value.equipamento + "-" + dt.ToString("yyyy_MM") + "-" + value.faixa + ".jpg";
+                    string sArq = sDir + Path.DirectorySeparatorChar + value.equipamento + "-" + dt.ToString("yyyy_MM") + "-" + value.faixa + ".jpg";
                     // Rejects equipment or lane values that would make the file land outside the
                     // month folder.
                     if (!dentroDe(sDir, sArq))
@@ -350,10 +344,10 @@ namespace webApiRestPro.Controllers
         /// </summary>
         private static bool dentroDe(string sBase, string sArq)
         {
-            string sRaiz = Path.GetFullPath(sBase);
+            string sRaiz = Path.GetFullPath(sBase.Replace('\\', Path.DirectorySeparatorChar));
             if (!sRaiz.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 sRaiz += Path.DirectorySeparatorChar;
-            return Path.GetFullPath(sArq).StartsWith(sRaiz, StringComparison.OrdinalIgnoreCase);
+            return Path.GetFullPath(sArq.Replace('\\', Path.DirectorySeparatorChar)).StartsWith(sRaiz, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
