@@ -16,6 +16,8 @@ var app = WebApplication.Create();
 // Plates of the file: equipment, plate, start and end of the window.
 List<string[]> Plates() => File.ReadAllLines(platesFile).Select(l => l.Split(';')).Where(p => p.Length == 4).ToList();
 bool Valid(string[] p, string date) => string.CompareOrdinal(p[2], date) <= 0 && string.CompareOrdinal(date, p[3]) <= 0;
+// JSON with its Content-Length, as the real servers answer (DradaRo reads it).
+IResult Json(object o) => Results.Bytes(JsonSerializer.SerializeToUtf8Bytes(o), "application/json");
 async Task<JsonNode> Body(HttpRequest r) => JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync());
 
 // Sign-in: any user with a password gets a new token.
@@ -27,7 +29,7 @@ app.MapPost("/auth", async (HttpRequest r) =>
         return Results.Json(new { status = "Usuario invalido" }, statusCode: 401);
     string token = Guid.NewGuid().ToString("N");
     tokens[token] = user;
-    return Results.Json(new { token });
+    return Json(new { token });
 });
 
 // Posting: kept when it carries a token issued here.
@@ -37,9 +39,9 @@ app.MapPost("/posting/{tipo}", async (HttpRequest r, string tipo) =>
     if (!auth.StartsWith("Bearer ") || !tokens.ContainsKey(auth.Substring(7)))
         return Results.Json(new { status = "Token invalido" }, statusCode: 401);
     posted.Enqueue(new JsonObject { ["tipo"] = tipo, ["ID"] = r.Query["ID"].ToString(), ["body"] = await Body(r) });
-    return Results.Json(new { status = "OK" });
+    return Json(new { status = "OK" });
 });
-app.MapGet("/posting", () => Results.Json(posted.ToArray()));
+app.MapGet("/posting", () => Json(posted.ToArray()));
 
 // The equipment's plates with their count.
 app.MapPost("/placas/equipamento", async (HttpRequest r) =>
@@ -48,12 +50,12 @@ app.MapPost("/placas/equipamento", async (HttpRequest r) =>
     string equipamento = b?["equiptoid"]?.ToString();
     var dados = Plates().Where(p => p[0] == equipamento)
         .Select(p => new { ORGAO = b["orgaoid"]?.ToString(), PLACA1 = p[1], DATAINICIO = p[2], DATAFINAL = p[3] }).ToList();
-    return Results.Json(new { registros = dados.Count, dados });
+    return Json(new { registros = dados.Count, dados });
 });
 
 // codigo "0" when the plate is valid on the date for some equipment, "1" when it is not.
 app.MapGet("/Placas", (string sPlaca, string sData) =>
-    Results.Json(new { codigo = Plates().Any(p => p[1] == sPlaca && Valid(p, sData)) ? "0" : "1" }));
+    Json(new { codigo = Plates().Any(p => p[1] == sPlaca && Valid(p, sData)) ? "0" : "1" }));
 
 // autorizacao when the plate is valid for the equipment on the date, else erro.
 app.MapPost("/placas/checa", async (HttpRequest r) =>
@@ -61,8 +63,8 @@ app.MapPost("/placas/checa", async (HttpRequest r) =>
     var b = await Body(r);
     string equipamento = b?["equiptoid"]?.ToString(), placa = b?["placa"]?.ToString(), data = b?["data"]?.ToString() ?? "";
     var p = Plates().FirstOrDefault(x => x[0] == equipamento && x[1] == placa && Valid(x, data.Length >= 10 ? data.Substring(0, 10) : data));
-    return p != null ? Results.Json(new { autorizacao = "Autorizada " + p[1] + " " + p[2] + "/" + p[3] })
-                     : Results.Json(new { erro = "Placa nao autorizada" });
+    return p != null ? Json(new { autorizacao = "Autorizada " + p[1] + " " + p[2] + "/" + p[3] })
+                     : Json(new { erro = "Placa nao autorizada" });
 });
 
 app.Run(url);

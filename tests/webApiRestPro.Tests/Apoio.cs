@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
@@ -93,12 +93,18 @@ namespace webApiRestPro.Tests
             return cmd;
         }
 
-        /// <summary>Sets one of the settings read from App.config, as a changed file would.</summary>
+        /// <summary>
+        /// Sets one of the settings read from App.config, in the configuration that
+        /// ConfigurationManager keeps (Mono builds AppSettings anew from it at every read).
+        /// </summary>
         public static void Ajuste(string chave, string valor)
         {
-            var col = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(col, false);
-            col.Set(chave, valor);
+            ConfigurationManager.AppSettings.Get(chave);
+            object sistema = typeof(ConfigurationManager).GetFields(BindingFlags.NonPublic | BindingFlags.Static)
+                .First(f => f.FieldType.Name == "IInternalConfigSystem").GetValue(null);
+            var cfg = (Configuration)sistema.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                .First(f => f.FieldType == typeof(Configuration)).GetValue(sistema);
+            cfg.AppSettings.Settings[chave].Value = valor;
         }
 
         public static bool Espera(Func<bool> condicao, int segundos = 15)

@@ -46,7 +46,6 @@ namespace webApiRestPro.Tests
         public void Faixa_Online_Envia_Ao_Middleware_E_Registra()
         {
             Faixa("1", Receptor.Url, "S");
-            string json = Pasta + "/Json/Logs/FluxoMw_RD012026-12-13_10_01_02_";
             string imagem = Pasta + "/Faixas/202612/RD01-2026_12-1.jpg";
             File.Delete(imagem);
             using (var receptor = new Receptor())
