@@ -21,6 +21,7 @@ namespace webApiRestPro.Tests
         public FluxoTests()
         {
             LimpaBanco();
+            foreach (var antigo in Directory.GetFiles(Pasta + "/OffLineMW", "*.flu")) File.Delete(antigo);
         }
 
         private HttpResponseMessage Fluxo(string faixa, string placa, int sequencia = 5)
@@ -88,7 +89,6 @@ namespace webApiRestPro.Tests
         {
             Faixa("3", Receptor.Url, "N");
             string pasta = Pasta + "/OffLineMW";
-            foreach (var antigo in Directory.GetFiles(pasta, "*_OFF1234.flu")) File.Delete(antigo);
 
             var r = Fluxo("3", "OFF1234");
             Assert.Equal(HttpStatusCode.OK, r.StatusCode);
