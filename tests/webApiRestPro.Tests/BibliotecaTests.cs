@@ -91,6 +91,17 @@ namespace webApiRestPro.Tests
             Assert.Equal(0, Codigo(cmd.validaRegistroPlacaV2(new PlacaModel(Chave, "OUT1019", new DateTime(2026, 10, 20)), ref code)));
             Assert.Equal("1", new ValidaOcr().ValcmdV2("ValidaVeic", "NEW0812", "2026-10-31"));
             Assert.Equal("0", ClsPlacasSQLLight.ChecaPlacaVwV2("XYZ9876", "2026-10-17"));
+            ClsPlacasSQLLight.Update(new Placas { Placa = "OUT1019", DatCadastro = DateTime.Now });
+        }
+
+        [Fact]
+        public void ValidaOcr_Laco_Sem_Servidor_Nao_Registra()
+        {
+            Ajuste("Servidor", "");
+            HttpStatusCode code = 0;
+            var laco = new OcrLaco { idLaco = "L01", Data = "2026-12-13", Hora = "10:11:12", Faixa = "1", Placa = "ABC1234", Sequencia = "3", Tipo = "I" };
+            Assert.Equal(-1, Codigo(new ValidaOcr().processaLaco(laco, ref code, Jpeg())));
+            Assert.Equal(HttpStatusCode.BadRequest, code);
         }
 
         [Fact]
@@ -100,6 +111,8 @@ namespace webApiRestPro.Tests
             Sql("INSERT INTO Veiculos VALUES ('VEL0001', '2020-01-01')");
             Assert.Equal("1", ClsPlacasSQLLight.AtualizaBancoDados(Servidores + "/placas/equipamento"));
             Assert.Equal("ABC1234,NEW0812,OUT1019", Valor("SELECT GROUP_CONCAT(Placa ORDER BY Placa) FROM Veiculos"));
+            HttpStatusCode code = 0;
+            Assert.Equal(1, Codigo(new ValidaDados().validaRegistroPlacaV2(new PlacaModel(Chave, "NEW0812", DateTime.Today), ref code)));
 
             Assert.StartsWith("-1", ClsPlacasSQLLight.AtualizaBancoDados("http://127.0.0.1:18096/placas"));
             Assert.Equal("3", Valor("SELECT COUNT(*) FROM Veiculos"));
@@ -119,6 +132,14 @@ namespace webApiRestPro.Tests
             Sql("INSERT INTO Faixas (Equipamento, Faixa, UrlServer, LaneKey) VALUES ('RD01','1','http://a/1','K1')");
             string consulta = "{\"Consulta\":\"SelLaneKey\",\"Paramentros\":\"'RD01','1'\",\"Tipo\":\"V\"}";
             Assert.StartsWith("http://a/1\r\n", rest.PostRest4(Url + "/api/Query", consulta));
+
+            Sql("INSERT INTO Equipamentos VALUES ('RD01')");
+            string volume = "{\"equipamento\":\"RD01\",\"faixa\":\"1\",\"data\":\"2026-12-13\",\"periodoIni\":\"10:00\",\"periodoFim\":\"10:15\",\"intervaloVel\":\"0-40\",\"Quantidade\":3,\"domEnvio\":\"1\"}";
+            Assert.StartsWith("Retorno: 1 : OK", rest.PostTorvotia(Url + "/api/FluxoVolVel", volume));
+
+            string erro = null;
+            string token = new webApiRestTorvotia.Requisicao().BasicPost(Servidores + "/auth", new { username = "u", password = "p" }, ref erro);
+            Assert.NotNull(JObject.Parse(token)["token"]);
         }
 
         [Fact]

@@ -103,6 +103,19 @@ namespace webApiRestPro.Tests
         }
 
         [Fact]
+        public void Fuso_Muda_So_O_Deslocamento_Da_Hora()
+        {
+            using (var receptor = new Receptor())
+            {
+                string log = "";
+                HttpStatusCode code = 0;
+                Assert.True(new ModuloRadar.clsEnvioMw(Receptor.Url).enviaImagens("K1", "ABC1234", new DateTime(2026, 12, 13, 10, 3, 0), jpeg, ref log, ref code, "2"));
+                string passage = receptor.Recebidos.Single().Contents.Single(c => c.Headers.ContentDisposition.Name.Trim('"') == "passage").ReadAsStringAsync().Result;
+                Assert.Contains("\"captureTime\": \"2026-12-13T10:03:00.000", passage);
+            }
+        }
+
+        [Fact]
         public void Faixa_Desconhecida_Ou_Sequencia_Zero_Da_400()
         {
             var r = Fluxo("9", "DES1234");

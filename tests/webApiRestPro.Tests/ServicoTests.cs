@@ -71,7 +71,9 @@ namespace webApiRestPro.Tests
 
             m = new MultipartFormDataContent();
             Parte(m, Encoding.UTF8.GetBytes("{\"plate\":\"ABC1234\"}"), "passage", "passage");
-            Ok(Http.PostAsync(Url + "/api/passageTeste/LK1", m).Result, HttpStatusCode.BadRequest);
+            var r = Http.PostAsync(Url + "/api/passageTeste/LK1", m).Result;
+            Ok(r, HttpStatusCode.BadRequest);
+            Assert.Contains("Falta Imagem", r.Texto());
         }
 
         [Fact]
@@ -84,6 +86,9 @@ namespace webApiRestPro.Tests
             Assert.Equal(1, (int)JObject.Parse(r.Texto())["codigo"]);
             Assert.Equal("17", Valor("SELECT Quantidade FROM VolumetriaVel WHERE Equipamento='RD01' AND Faixa='2' AND IntervaloVel='40-60'"));
 
+            Ok(Post("/api/FluxoVolVel", corpo.Replace("\"domEnvio\":\"1\"", "\"domEnvio\":\"d'Oeste\"")));
+            Assert.Equal("d'Oeste", Valor("SELECT DomEnvio FROM VolumetriaVel WHERE Id=(SELECT MAX(Id) FROM VolumetriaVel)"));
+
             r = Post("/api/FluxoVolVel", corpo.Replace("RD01", "RD99"));
             Ok(r, HttpStatusCode.BadRequest);
             Assert.Contains("Equipamento nao cadastrado: RD99", r.Texto());
@@ -91,7 +96,7 @@ namespace webApiRestPro.Tests
             r = Post("/api/FluxoVolVel", corpo.Replace("\"faixa\":\"2\",", ""));
             Ok(r, HttpStatusCode.BadRequest);
             Assert.Contains("Erro: Falta faixa", r.Texto());
-            Assert.Equal("1", Valor("SELECT COUNT(*) FROM VolumetriaVel"));
+            Assert.Equal("2", Valor("SELECT COUNT(*) FROM VolumetriaVel"));
         }
 
         private string Infracao(string equipamento)
@@ -117,6 +122,22 @@ namespace webApiRestPro.Tests
             Assert.Contains("Erro: Dados Inválidos", r.Texto());
             Assert.Equal("1", Valor("SELECT COUNT(*) FROM Infracoes"));
             Assert.False(Directory.Exists(Pasta + "/Fora"));
+
+            // The equipment's folder cannot be made (a file stands there): nothing is registered.
+            Sql("INSERT INTO Equipamentos VALUES ('RD02')");
+            File.WriteAllText(Pasta + "/Infracoes/Foto_RD02", "");
+            r = Post("/api/Infracoes", Infracao("RD02"));
+            Ok(r, HttpStatusCode.InternalServerError);
+            Assert.Contains("Acesso I/O Negado", r.Texto());
+            Assert.Equal("1", Valor("SELECT COUNT(*) FROM Infracoes"));
+
+            // The photo cannot be written (a folder stands at its name).
+            File.Delete(foto);
+            Directory.CreateDirectory(foto);
+            r = Post("/api/Infracoes", Infracao("RD01"));
+            Directory.Delete(foto);
+            Ok(r, HttpStatusCode.InternalServerError);
+            Assert.Contains("Salvar Imagem", r.Texto());
         }
 
         [Fact]
@@ -204,6 +225,15 @@ namespace webApiRestPro.Tests
             Ok(erro, HttpStatusCode.BadRequest);
             Assert.Equal(-1, (int)JObject.Parse(erro.Texto())["codigo"]);
             Assert.Contains("Query Inexistente", erro.Texto());
+
+            Ok(Post("/api/Query", Consulta("Inexistente", lista, "J")), HttpStatusCode.BadRequest);
+            erro = Post("/api/Query", Consulta("SelLaneKey", "'RD01',\"2", "V"));
+            Ok(erro, HttpStatusCode.BadRequest);
+            Assert.Contains("\"2", (string)JObject.Parse(erro.Texto())["result"]);
+
+            Sql("INSERT INTO Faixas (Equipamento, Faixa, UrlServer, LaneKey) VALUES ('RD01','3','http://a/São','K3')");
+            d = JObject.Parse(Post("/api/Query", Consulta("SelLaneKey", "'RD01','3'", "D")).Texto());
+            Assert.Contains("http://a/São", Encoding.UTF8.GetString(Descomprime((string)d["result"])));
         }
 
         [Fact]
@@ -217,11 +247,20 @@ namespace webApiRestPro.Tests
             Assert.Contains("\"K1\"", Encoding.ASCII.GetString(Descomprime((string)d["result"])));
             var x = JObject.Parse(Http.GetStringAsync(url + "X").Result);
             Assert.Contains("<LaneKey>K1</LaneKey>", Encoding.UTF8.GetString(Descomprime((string)x["result"])));
-            Assert.Contains("<LaneKey>K1</LaneKey>", (string)JObject.Parse(Http.GetStringAsync(url + "L").Result)["result"]);
+            var ds = new DataSet();
+            ds.ReadXml(new StringReader((string)JObject.Parse(Http.GetStringAsync(url + "L").Result)["result"]));
+            Assert.Equal("K1", ds.Tables[0].Rows[0]["LaneKey"]);
 
             Assert.Equal("K2", (string)JObject.Parse(Post("/api/QueryBI", Consulta("SelLaneKey", "'RD01','2'", "J")).Texto())["result"][0][0]["LaneKey"]);
+            string codificada = Url + "/api/QueryBI?Tipo=V&Paramentros=" + Uri.EscapeDataString("'RD01','2'") + "&Consulta=SelLaneKey";
+            Assert.Equal("http://a/2", (string)JObject.Parse(Http.GetStringAsync(codificada).Result)["result"]);
 
-            var r = Http.GetAsync(url + "E").Result;
+            var r = Http.GetAsync(Url + "/api/QueryBI?Consulta=UpdEnvio&Paramentros='RD01','1',1,'x.jpg','2026-12-13'&Tipo=E").Result;
+            Ok(r);
+            Assert.Equal("1", Valor("SELECT StatusEnvio FROM Faixas WHERE Faixa='1'"));
+
+            Ok(Http.GetAsync(url.Replace("SelLaneKey", "Inexistente") + "J").Result, HttpStatusCode.BadRequest);
+            r = Http.GetAsync(url + "Z").Result;
             Ok(r, HttpStatusCode.BadRequest);
             Assert.Contains("PARÂMETRO INVÁLIDO", r.Texto());
         }
@@ -265,6 +304,10 @@ namespace webApiRestPro.Tests
             r = Post("/api/foursmart/ocr?ID=43", "isto nao e json");
             Ok(r, HttpStatusCode.InternalServerError);
             Assert.Contains("Erro: Envio Inválidos", r.Texto());
+
+            var m = new MultipartFormDataContent();
+            Parte(m, Jpeg(), "imagem", "imagem.jpg");
+            Ok(Http.PostAsync(Url + "/api/foursmart/ocr?ID=44", m).Result, HttpStatusCode.UnsupportedMediaType);
         }
     }
 }

@@ -80,7 +80,7 @@ namespace DradaRo
             response = client.Execute(request);
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
-                if (response.ContentLength > 0)
+                if (!string.IsNullOrEmpty(response.Content))
                 {
                     try
                     {
@@ -134,7 +134,7 @@ namespace DradaRo
             IRestResponse response = client.Execute(request);
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
-                if (response.ContentLength > 0)
+                if (!string.IsNullOrEmpty(response.Content))
                 {
                     try
                     {
@@ -180,7 +180,7 @@ namespace DradaRo
             IRestResponse response = client.Execute(request);
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
-                if (response.ContentLength > 0)
+                if (!string.IsNullOrEmpty(response.Content))
                 {
                     try
                     {
@@ -209,12 +209,12 @@ namespace DradaRo
         }
 
         /// <summary>
-        /// Needs the constructor with a URL, since client is null otherwise; the response is
-        /// ignored and "-1" is always returned.
+        /// The response is ignored and "-1" is always returned.
         /// </summary>
         public string BasicPost(string url,object content)
         {
             Uri PARQuri = new Uri(url);
+            if (client == null) client = new RestClient(PARQuri);
             client.BaseUrl = PARQuri;
 
             // -1 as Timeout leaves the request without a client-side limit.
@@ -235,13 +235,11 @@ namespace DradaRo
             RestRequest request = new RestRequest(Method.POST);
             request.AddHeader("Accept", "application/json");
             JObject jBody = JObject.Parse(sBody);
-            // AddJsonBody is given the string, so RestSharp serializes it as a JSON string value
-            // rather than as the object.
-            request.AddJsonBody(sBody);
+            request.AddParameter("application/json", sBody, ParameterType.RequestBody);
 
             IRestResponse response = client.Execute(request);
             // Status is not checked; any response with content is parsed.
-            if (response.ContentLength > 0)
+            if (!string.IsNullOrEmpty(response.Content))
             {
                 try
                 {
@@ -272,7 +270,7 @@ namespace DradaRo
 
 
             IRestResponse response = client.Execute(request);
-            if (response.ContentLength > 0)
+            if (!string.IsNullOrEmpty(response.Content))
             {
                 try
                 {
@@ -311,7 +309,7 @@ namespace DradaRo
             request.AddBody(jBody);
 
             IRestResponse response = client.Execute(request);
-            if (response.ContentLength > 0)
+            if (!string.IsNullOrEmpty(response.Content))
             {
                 try
                 {
@@ -354,7 +352,7 @@ namespace DradaRo
 
             if (sBody != "") request.AddParameter("data", sBody);
             IRestResponse response = client.Execute(request);
-            if (response.ContentLength > 0)
+            if (!string.IsNullOrEmpty(response.Content))
             {
                 try
                 {
@@ -393,7 +391,7 @@ namespace DradaRo
 
             if (sBody != "") request.AddBody(sBody);
             IRestResponse response = client.Execute(request);
-            if (response.ContentLength > 0)
+            if (!string.IsNullOrEmpty(response.Content))
             {
                 try
                 {

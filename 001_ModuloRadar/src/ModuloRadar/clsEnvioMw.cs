@@ -29,11 +29,11 @@ namespace ModuloRadar
             // Offset is formatted from the local zone, e.g. "2024-05-01T10:00:00.000-03:00"; the
             // format keeps literal colons so the offset text stays matchable below.
             string sDtHr = sDataHora.ToString("yyyy-MM-ddTHH\\:mm\\:ss.fffzzz");
-            // Only the text "03:00" is rewritten, so a sFuso of "2" turns "-03:00" into "-02:00";
-            // any other local offset passes through unchanged, and a two-digit sFuso yields three
-            // digits.
-            if (sFuso != "0")
-                sDtHr = sDtHr.Replace("03:00", "0" + sFuso + ":00");
+            // Only an offset ending in "03:00" is rewritten, so a sFuso of "2" turns "-03:00" into
+            // "-02:00"; the time itself and any other local offset pass through unchanged, and a
+            // two-digit sFuso yields three digits.
+            if (sFuso != "0" && sDtHr.EndsWith("03:00"))
+                sDtHr = sDtHr.Substring(0, sDtHr.Length - 5) + "0" + sFuso + ":00";
 
             // Trigger type is always "INDUCTIVE" here; the optional parameter of passage is never
             // overridden by this caller.
@@ -73,8 +73,8 @@ namespace ModuloRadar
                     clsValbeTor.addLog("Enviando...");
                     clsValbeTor.addLog(strdata);
                 }
-                // A new HttpClient is created per call and never disposed, so each upload opens
-                // its own connection pool.
+                // A new HttpClient is created per call and disposed with its content and response
+                // when the call ends.
                 HttpClient client = new HttpClient();
                 MultipartFormDataContent multipartContent = new MultipartFormDataContent();
                 ByteArrayContent baC = new ByteArrayContent(bDadosJson);
@@ -87,12 +87,13 @@ namespace ModuloRadar
                 multipartContent.Add(ByteaC, "images[0]", "image");
 
                 if (bDebug) clsValbeTor.addLog("Enviando Sentry...");
+                HttpResponseMessage hspMessage = null;
                 try
                 {
                     // The call blocks on .Result; a network failure surfaces as an
                     // AggregateException caught below and is reported as InternalServerError.
                     var response = client.PostAsync(this.sUrl + "/" + lane_key, multipartContent);
-                    HttpResponseMessage hspMessage = response.Result;
+                    hspMessage = response.Result;
                     code = hspMessage.StatusCode;
                     // Success means OK, Created or Accepted; every other status, including other
                     // 2xx codes, is a failure.
@@ -130,6 +131,12 @@ namespace ModuloRadar
                     // value from an earlier call.
                     code = HttpStatusCode.InternalServerError;
                     return "Erro: Result-Server/" + exres.Message;
+                }
+                finally
+                {
+                    if (hspMessage != null) hspMessage.Dispose();
+                    multipartContent.Dispose();
+                    client.Dispose();
                 }
             }
             catch (Exception ex)

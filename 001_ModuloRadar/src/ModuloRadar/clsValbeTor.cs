@@ -161,8 +161,8 @@ namespace ModuloRadar
                 {
                     // Decoding and re-saving through Bitmap means a corrupt image throws here and
                     // no .flu file is written.
-                    Image image = new Bitmap(new MemoryStream(bImagem));
-                    image.Save(ms, ImageFormat.Jpeg);
+                    using (Image image = new Bitmap(new MemoryStream(bImagem)))
+                        image.Save(ms, ImageFormat.Jpeg);
                     bImagem = ms.ToArray();
 
                     string sLog = "";
@@ -170,7 +170,7 @@ namespace ModuloRadar
                     clsEnvioMw objMw = new clsEnvioMw(sLista[4]);
                     HttpStatusCode code = 0;
                     string sFuso = ConfigurationManager.AppSettings["Fuso"].ToString();
-                    bool bRes = objMw.enviaImagens(sKey, sLista[3], DtHr, bImagem, ref sLog, ref code, sFuso);
+                    bool bRes = objMw.enviaImagens(sKey, sLista[3].Replace("HHH8888", ""), DtHr, bImagem, ref sLog, ref code, sFuso);
                     if (!bRes)
                     {
                         addLog(sLog);
@@ -245,15 +245,15 @@ namespace ModuloRadar
                                     {
                                         try
                                         {
-                                            Image image = new Bitmap(new MemoryStream(bImagem));
-                                            image.Save(ms, ImageFormat.Jpeg);
+                                            using (Image image = new Bitmap(new MemoryStream(bImagem)))
+                                                image.Save(ms, ImageFormat.Jpeg);
                                             bImagem = ms.ToArray();
 
                                             string sLog = "";
                                             addLog("#Enviando MWOff: " + sLista[3]);
                                             clsEnvioMw objMw = new clsEnvioMw(sLista[4]);
                                             HttpStatusCode code = 0;
-                                            if (objMw.enviaImagens(sKey, sLista[3], DtHr, bImagem, ref sLog, ref code, sFuso))
+                                            if (objMw.enviaImagens(sKey, sLista[3].Replace("HHH8888", ""), DtHr, bImagem, ref sLog, ref code, sFuso))
                                             {
                                                 try
                                                 {
@@ -280,6 +280,10 @@ namespace ModuloRadar
                                         }
                                         catch (Exception ex)
                                         {
+                                            // The stored image cannot be decoded, so the file is
+                                            // dropped instead of being retried forever.
+                                            try { File.Delete(sArq); }
+                                            catch { }
                                             addLog("Erro (mem-enviaMw): " + ex.Message);
                                         }
                                         ms.Close();
@@ -290,9 +294,9 @@ namespace ModuloRadar
                             {
                                 try
                                 {
-                                    // Deletes a file only when the exception message contains
-                                    // "matriz", which depends on the runtime's message language.
-                                    if (ex.Message.Contains("matriz")) File.Delete(sArq);
+                                    // Deletes a file that is truncated or whose fields cannot be
+                                    // read back.
+                                    if (ex is IndexOutOfRangeException || ex is FormatException) File.Delete(sArq);
                                 }
                                 catch
                                 {

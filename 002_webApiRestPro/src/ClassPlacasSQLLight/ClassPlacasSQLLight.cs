@@ -32,7 +32,6 @@ namespace ClassPlacasSQLLight
     /// </summary>
     public class ClsPlacasSQLLight
     {
-        private static SQLiteConnection sqliteConnection;
         private static Requisicao requisicao;
 
         public ClsPlacasSQLLight()
@@ -40,12 +39,12 @@ namespace ClassPlacasSQLLight
         }
 
         /// <summary>
-        /// Opens a new connection on every call and keeps only the latest one in the static field.
+        /// Opens a new connection on every call; each caller closes its own.
         /// </summary>
         private static SQLiteConnection DbConnection()
         {
             String sPath = System.Configuration.ConfigurationManager.AppSettings["pathSql"].ToString();
-            sqliteConnection = new SQLiteConnection("Data Source=" + sPath + "; Version=3;");
+            SQLiteConnection sqliteConnection = new SQLiteConnection("Data Source=" + sPath + "; Version=3;");
             sqliteConnection.Open();
             return sqliteConnection;
         }
@@ -73,7 +72,8 @@ namespace ClassPlacasSQLLight
         {
             try
             {
-                using (SQLiteCommand command = DbConnection().CreateCommand())
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = conexao.CreateCommand())
                 {
                     command.CommandText = "CREATE TABLE IF NOT EXISTS Placas(Placa Varchar(10), Data Datetime)";
                     command.ExecuteNonQuery();
@@ -93,7 +93,8 @@ namespace ClassPlacasSQLLight
         {
             try
             {
-                using (SQLiteCommand command = DbConnection().CreateCommand())
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = conexao.CreateCommand())
                 {
                     // Placa is UNIQUE, so a plate appears at most once and the count queries
                     // against it return 0 or 1.
@@ -120,7 +121,8 @@ namespace ClassPlacasSQLLight
         {
             try
             {
-                using (SQLiteCommand command = DbConnection().CreateCommand())
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = conexao.CreateCommand())
                 {
                     command.CommandText = "CREATE VIEW IF NOT EXISTS VwPlacas As SELECT Placa FROM Placas Order by Placa";
                     command.ExecuteNonQuery();
@@ -140,7 +142,8 @@ namespace ClassPlacasSQLLight
         {
             try
             {
-                using (SQLiteCommand command = DbConnection().CreateCommand())
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = conexao.CreateCommand())
                 {
                     // The view exposes the validity window that ChecaPlacaVwV2 filters on.
                     command.CommandText = "CREATE VIEW IF NOT EXISTS VwPlacas As SELECT Placa, DatInicio, DatFinal FROM Placas Order by Placa";
@@ -161,7 +164,8 @@ namespace ClassPlacasSQLLight
         {
             try
             {
-                using (SQLiteCommand command = DbConnection().CreateCommand())
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = conexao.CreateCommand())
                 {
                     command.CommandText = "CREATE UNIQUE INDEX PlacaIdx ON Placas(Placa);";
                     command.ExecuteNonQuery();
@@ -183,10 +187,11 @@ namespace ClassPlacasSQLLight
             DataTable dt = new DataTable();
             try
             {
-                using (SQLiteCommand command = DbConnection().CreateCommand())
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = conexao.CreateCommand())
                 {
                     command.CommandText = "SELECT * FROM Placas Order By Placa";
-                    SQLiteDataAdapter = new SQLiteDataAdapter(command.CommandText, DbConnection());
+                    SQLiteDataAdapter = new SQLiteDataAdapter(command.CommandText, conexao);
                     SQLiteDataAdapter.Fill(dt);
 
                     return dt;
@@ -207,7 +212,8 @@ namespace ClassPlacasSQLLight
             DataTable dt = new DataTable();
             try
             {
-                using (SQLiteCommand command = DbConnection().CreateCommand())
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = conexao.CreateCommand())
                 {
                     command.CommandText = "SELECT * FROM Placas Where Placa = @Placa";
                     command.Parameters.AddWithValue("@Placa", sPlaca);
@@ -230,7 +236,8 @@ namespace ClassPlacasSQLLight
         {
             try
             {
-                using (SQLiteCommand command = DbConnection().CreateCommand())
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = conexao.CreateCommand())
                 {
                     command.CommandText = "INSERT INTO Placas(Placa, Data) values (@PLaca, @Data)";
                     command.Parameters.AddWithValue("@Placa", placa.Placa);
@@ -251,7 +258,8 @@ namespace ClassPlacasSQLLight
         {
             try
             {
-                using (SQLiteCommand command = DbConnection().CreateCommand())
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = conexao.CreateCommand())
                 {
                     command.CommandText = "INSERT INTO Placas(Placa, DatInicio, DatFinal, DatCadastro)" +
                                                     " values (@Placa, @DatInicio, @DatFinal, @DatCadastro)";
@@ -278,13 +286,14 @@ namespace ClassPlacasSQLLight
         {
             try
             {
-                using (SQLiteCommand command = new SQLiteCommand(DbConnection()))
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = new SQLiteCommand(conexao))
                 {
                     if (placa.Placa != null)
                     {
-                        command.CommandText = "UPDATE Placas SET PLaca=@Placa, Data=@Data WHERE Placa=@PLaca";
+                        command.CommandText = "UPDATE Placas SET DatCadastro=@DatCadastro WHERE Placa=@Placa";
                         command.Parameters.AddWithValue("@Placa", placa.Placa);
-                        command.Parameters.AddWithValue("@Data", placa.DatCadastro);
+                        command.Parameters.AddWithValue("@DatCadastro", placa.DatCadastro.ToString("yyyy-MM-dd"));
                         command.ExecuteNonQuery();
                     }
                 }
@@ -302,7 +311,8 @@ namespace ClassPlacasSQLLight
         {
             try
             {
-                using (SQLiteCommand comando = new SQLiteCommand(DbConnection()))
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand comando = new SQLiteCommand(conexao))
                 {
                     comando.CommandText = "UPDATE Placas SET DatInicio = @DatInicio, DatFinal = @DatFinal, DatCadastro = @DatCadastro " +
                         " WHERE Placa=@Placa";
@@ -328,7 +338,8 @@ namespace ClassPlacasSQLLight
         {
             try
             {
-                using (SQLiteCommand command = new SQLiteCommand(DbConnection()))
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = new SQLiteCommand(conexao))
                 {
                     command.CommandText = "DELETE FROM Placas WHERE Placa=@PLaca";
                     command.Parameters.AddWithValue("@PLaca", sPlaca);
@@ -349,7 +360,8 @@ namespace ClassPlacasSQLLight
         {
             try
             {
-                using (SQLiteCommand command = new SQLiteCommand(DbConnection()))
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = new SQLiteCommand(conexao))
                 {
                     command.CommandText = "DELETE FROM Placas WHERE DatCadastro < @DataAtual";
                     // The time part of dataAtual is dropped, so only plates last written on an
@@ -374,7 +386,8 @@ namespace ClassPlacasSQLLight
             {
                 // checaBD runs first so a missing database file is created before the query.
                 checaBD();
-                using (SQLiteCommand command = DbConnection().CreateCommand())
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = conexao.CreateCommand())
                 {
                     command.CommandText = "SELECT Count(*) as Retorno FROM Placas WHERE Placa=@PLaca";
                     command.Parameters.AddWithValue("@PLaca", sPlaca);
@@ -395,7 +408,8 @@ namespace ClassPlacasSQLLight
             try
             {
                 checaBD();
-                using (SQLiteCommand command = DbConnection().CreateCommand())
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = conexao.CreateCommand())
                 {
                     command.CommandText = "SELECT Count(*) as Retorno FROM VwPlacas WHERE Placa=@PLaca";
                     command.Parameters.AddWithValue("@PLaca", sPlaca);
@@ -416,7 +430,8 @@ namespace ClassPlacasSQLLight
             try
             {
                 checaBD();
-                using (SQLiteCommand command = DbConnection().CreateCommand())
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = conexao.CreateCommand())
                 {
                     command.CommandText = "SELECT Count(*) as Retorno FROM VwPlacas" +
                                         " WHERE Placa=@PLaca and @DataPesquisa between DatInicio and DatFinal";
@@ -439,7 +454,8 @@ namespace ClassPlacasSQLLight
             try
             {
                 checaBD();
-                using (SQLiteCommand command = DbConnection().CreateCommand())
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = conexao.CreateCommand())
                 {
                     command.CommandText = "SELECT Count(*) as Ret FROM VwPlacas";
                     return Convert.ToInt32(command.ExecuteScalar().ToString());
@@ -459,7 +475,8 @@ namespace ClassPlacasSQLLight
             try
             {
                 checaBD();
-                using (SQLiteCommand command = DbConnection().CreateCommand())
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = conexao.CreateCommand())
                 {
                     command.CommandText = "SELECT Count(*) as Retorno FROM VwPlacas WHERE Placa=@PLaca";
                     command.Parameters.AddWithValue("@PLaca", sPlaca);
@@ -592,7 +609,8 @@ namespace ClassPlacasSQLLight
                 placa.DatCadastro = DateTime.Now;
 
 
-                using (SQLiteCommand command = DbConnection().CreateCommand())
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand command = conexao.CreateCommand())
                 {
                     command.CommandText = "SELECT Count(*) as Retorno FROM VwPlacas WHERE Placa= @PLaca";
                     command.Parameters.AddWithValue("@PLaca", placa.Placa);

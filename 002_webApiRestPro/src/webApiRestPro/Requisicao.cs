@@ -44,6 +44,8 @@ namespace webApiRestPro
             request.AddHeader("Content-Type", "application/json");
             request.AddHeader("Accept", "application/json");
 
+            // An object that is not already JSON text is serialized to JSON.
+            if (!(content is string)) content = JsonConvert.SerializeObject(content);
             request.AddParameter("application/json", content, ParameterType.RequestBody);
 
             try

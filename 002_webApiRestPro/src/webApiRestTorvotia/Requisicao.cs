@@ -38,7 +38,9 @@ namespace webApiRestTorvotia
             RestRequest request = new RestRequest(Method.POST);
             request.AddHeader("Content-Type", "application/json");
 
-            // The body is added the same way on both branches; only the Bearer header differs.
+            // An object that is not already JSON text is serialized to JSON. The body is added the
+            // same way on both branches; only the Bearer header differs.
+            if (!(content is string)) content = JsonConvert.SerializeObject(content);
             if (sToken != null)
             {
                 request.AddHeader("Authorization", "Bearer " + sToken);

@@ -93,6 +93,32 @@ namespace webtnw
         }
 
         /// <summary>
+        /// The same, with the values passed as the parameters @p0, @p1... of the call.
+        /// </summary>
+        public string Exevalue(string sProc, object[] valores)
+        {
+            try
+            {
+                SError = null;
+                string[] nomes = new string[valores.Length];
+                for (int i = 0; i < valores.Length; i++) nomes[i] = "@p" + i;
+                DbCommand cmd = comando(sProc, string.Join(",", nomes));
+                for (int i = 0; i < valores.Length; i++)
+                {
+                    DbParameter p = cmd.CreateParameter();
+                    p.ParameterName = nomes[i];
+                    p.Value = valores[i] ?? DBNull.Value;
+                    cmd.Parameters.Add(p);
+                }
+                return Convert.ToString(cmd.ExecuteScalar());
+            }
+            catch (Exception ex)
+            {
+                return erro(sProc, ex);
+            }
+        }
+
+        /// <summary>
         /// "1" when the procedure ran; the error text when it fails.
         /// </summary>
         public string ExecmdProc(string sProc, string sParam)

@@ -67,6 +67,7 @@ namespace FileUpload.Controllers
                             using (MemoryStream mem = new MemoryStream(bBuffer))
                             {
                                 Image jImg = new Bitmap(mem);
+                                jImg.Dispose();
 
                                 bImagem = mem.ToArray();
                                 bGrande = false;
@@ -80,6 +81,7 @@ namespace FileUpload.Controllers
                             using (MemoryStream mem = new MemoryStream(bBuffer))
                             {
                                 Image jImg = new Bitmap(mem);
+                                jImg.Dispose();
 
                                 bImagem = mem.ToArray();
                                 bGrande = true;
@@ -104,7 +106,7 @@ namespace FileUpload.Controllers
                                 }
                                 else
                                 {
-                                    sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + sRet + "\"}";
+                                    sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + sRet) + "}";
                                     code = HttpStatusCode.BadRequest;
                                     ValidaDados.checaLog("Erro (Post): " + sRet);
                                 }
@@ -113,21 +115,21 @@ namespace FileUpload.Controllers
                             {
                                 sRet = "Falta Imagem Tipo I/P";
                                 cmd.checaJsonLaco(jv, bGrande);
-                                sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + sRet + "\"}";
+                                sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + sRet) + "}";
                                 code = HttpStatusCode.BadRequest;
                                 ValidaDados.checaLog("Erro (Post): " + sRet);
                             }
                         }
                         catch (Exception e)
                         {
-                            sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + e.Message + "\"}";
+                            sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + e.Message) + "}";
                             code = HttpStatusCode.InternalServerError;
                             ValidaDados.checaLog("Erro (Post): " + sRet);
                         }
                     }
                     catch (Exception ex)
                     {
-                        sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + ex.Message + "\"}";
+                        sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + ex.Message) + "}";
                         code = HttpStatusCode.BadRequest;
                         ValidaDados.checaLog("Erro (Post): " + sRet);
                     }

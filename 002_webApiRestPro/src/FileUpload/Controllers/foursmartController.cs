@@ -154,6 +154,10 @@ namespace FileUpload.Controllers
                 }
 
             }
+            catch (HttpResponseException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 code = HttpStatusCode.InternalServerError;

@@ -103,6 +103,8 @@ namespace FileUpload.Controllers
                         {
                             if (bDebug) // Log
                             {
+                                if (!Directory.Exists(sPathImagem))
+                                    Directory.CreateDirectory(sPathImagem);
                                 File.WriteAllBytes(sPathImagem + "\\ImgA_" + sNome + ".jpg", bBuffer);
                             };
 
@@ -114,8 +116,9 @@ namespace FileUpload.Controllers
                                 using (var bmp = new Bitmap(mem))
                                 {
                                     if (bDebug) // Log
-                                        bmp.Save(sPathJson + "\\ImgB_" + sNome + ".jpg", ImageFormat.Jpeg);
+                                        bmp.Save(sPathImagem + "\\ImgB_" + sNome + ".jpg", ImageFormat.Jpeg);
                                     bImagemOK = true;
+                                    bImagem = bBuffer;
 
                                     bmp.Dispose(); // <= Liberar memoria
                                 }
@@ -132,8 +135,7 @@ namespace FileUpload.Controllers
             }
             catch (Exception ex)
             {
-                // bImagem is never assigned, so this branch is never taken and every exception
-                // yields 400.
+                // Both parts were read when the failure came, so it is the server's.
                 if ((bImagem != null) && (valbetorJson != null))
                 {
                     code = HttpStatusCode.InternalServerError;
@@ -153,8 +155,8 @@ namespace FileUpload.Controllers
                 ValidaDados.checaLog("Erro (value): " + sJson);
             }
 
-            // obj is parsed from sRet at this point. The messages assigned to sRet below change
-            // only the status code, not the body returned.
+            // obj is parsed from sRet at this point. The messages assigned to sRet below become
+            // the body only when it is still empty.
             JObject obj = JObject.Parse(sRet); // Se nao der, nao cria outro objeto -> obj
             if (bImagemOK & bJsonOK)
             {
@@ -176,6 +178,7 @@ namespace FileUpload.Controllers
                     }
 
                 }
+                if (obj.Count == 0) obj = JObject.Parse(sRet);
             }
 
             return this.Request.CreateResponse(code, obj);

@@ -152,8 +152,9 @@ namespace WebServiceAntena.Controllers
                 else
                     return false;
             }
-            catch
+            catch (Exception ex)
             {
+                cmdBD.SError = ex.Message;
                 return false;
             }
         }

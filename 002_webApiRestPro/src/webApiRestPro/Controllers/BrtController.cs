@@ -19,9 +19,9 @@ namespace webApiRestPro.Controllers
         {
             string sBrt = System.Configuration.ConfigurationManager.AppSettings.Get("Brt").ToString();
             var httpRequest = HttpContext.Current.Request;
-            var sval = httpRequest.RawUrl.Split('/');
-            // The plate is taken from the last URL segment, so a query string or trailing slash
-            // would become part of it.
+            var sval = httpRequest.Path.TrimEnd('/').Split('/');
+            // The plate is the last segment of the decoded path, without query string or trailing
+            // slash.
             string sPlaca = sval[sval.Length - 1];
             string sRet = "";
             HttpStatusCode code = 0;

@@ -63,7 +63,7 @@ namespace webApiRestPro.Controllers
                                 if (bDebug) ValidaDados.checaLog("Registro: " + sRetEval1);
                                 DateTime dtl = Convert.ToDateTime(value.data);
                                 code = HttpStatusCode.OK;
-                                sRet = "{\"codigo\":1,\"mensagem\":\"" + sRetEval1 + "\"}";
+                                sRet = "{\"codigo\":1,\"mensagem\":" + JsonConvert.ToString(sRetEval1) + "}";
 
                                 if (bSalvaJson)
                                 {
@@ -72,7 +72,7 @@ namespace webApiRestPro.Controllers
                                     string sMilil = "0000" + dlDH.Millisecond.ToString();
                                     sMilil = sMilil.Substring(sMilil.Length - 4, 4);
                                     string sNomel = "FluxoRd_" + value.equipamento + dtl.ToString("yyyy-MM-dd") + value.periodoIni + "_" + value.periodoFim + "_"+ value.faixa.ToString()+ "_" + value.intervaloVel + ".json";
-                                    sNomel = sDir1 + sNomel.Replace(":", "");
+                                    sNomel = sDir1 + Path.GetFileName(sNomel.Replace(":", "").Replace("\\", "/"));
                                     Thread thEnvioE1 = new Thread(() => gravaArquivoJ(sNomel, sJson));
                                     thEnvioE1.Priority = ThreadPriority.Normal;
                                     thEnvioE1.IsBackground = true;
@@ -84,7 +84,7 @@ namespace webApiRestPro.Controllers
                             }
                             else
                             {
-                                sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + sRetEval1 + "\"}";
+                                sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + sRetEval1) + "}";
                                 code = HttpStatusCode.BadRequest;
                                 ValidaDados.checaLog("Erro (BD): " + cmdBD.SError);
                                 ValidaDados.checaLog("Erro (Post): Erro Equipamento");
@@ -96,7 +96,7 @@ namespace webApiRestPro.Controllers
                                     string sMilil = "0000" + dlDH.Millisecond.ToString();
                                     sMilil = sMilil.Substring(sMilil.Length - 4, 4);
                                     string sNomel = "FluxoRd_" + value.equipamento + dtl.ToString("yyyy-MM-dd") + value.periodoIni + "_" + value.periodoFim + "_" + value.faixa.ToString() + "_" + value.intervaloVel + ".json";
-                                    sNomel = sDir1 + sNomel.Replace(":", "");
+                                    sNomel = sDir1 + Path.GetFileName(sNomel.Replace(":", "").Replace("\\", "/"));
                                     ValidaDados.checaLog("Json : " + sNomel);
                                     Thread thEnvioE1 = new Thread(() => gravaArquivoJ(sNomel, sJson));
                                     thEnvioE1.Priority = ThreadPriority.Normal;
@@ -108,7 +108,7 @@ namespace webApiRestPro.Controllers
                         }
                         else
                         {
-                            sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + sRet + "\"}";
+                            sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + sRet) + "}";
                             code = HttpStatusCode.BadRequest;
                             ValidaDados.checaLog("Erro (Post): " + sRet);
                             if (bSalvaJsonErro)
@@ -121,7 +121,7 @@ namespace webApiRestPro.Controllers
                                     string sMili = "0000" + dDH.Millisecond.ToString();
                                     sMili = sMili.Substring(sMili.Length - 4, 4);
                                     string sNome = "FluxoRd_" + value.equipamento + dt.ToString("yyyy-MM-dd") + value.periodoIni + "_" + value.periodoFim + "_" + value.faixa.ToString() + "_" + value.intervaloVel + ".json";
-                                    sNome = sDir1 + sNome.Replace(":", "");
+                                    sNome = sDir1 + Path.GetFileName(sNome.Replace(":", "").Replace("\\", "/"));
                                     ValidaDados.checaLog("Json : " + sNome);
                                     Thread thEnvioE1 = new Thread(() => gravaArquivoJ(sNome, sJson));
                                     thEnvioE1.Priority = ThreadPriority.Normal;
@@ -136,14 +136,14 @@ namespace webApiRestPro.Controllers
                     }
                     catch (Exception e)
                     {
-                        sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + e.Message + "\"}";
+                        sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + e.Message) + "}";
                         code = HttpStatusCode.InternalServerError;
                         ValidaDados.checaLog("Erro (Post): " + sRet);
                     }
                 }
                 catch (Exception ex)
                 {
-                    sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + ex.Message + "\"}";
+                    sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + ex.Message) + "}";
                     code = HttpStatusCode.BadRequest;
                     ValidaDados.checaLog("Erro (Post): " + sRet);
                 }
@@ -255,7 +255,8 @@ namespace webApiRestPro.Controllers
                     ";Persist Security Info=True;Password=<db_password>; User ID=<db_user>; Connection Timeout=360";
                 sRet = "-1";
                 if (cmdBD.abreConn()) // Executa e salva o resultado na variavel sRet
-                    sRet = cmdBD.Exevalue("RegVolumetriaVelExt", sParam);
+                    sRet = cmdBD.Exevalue("RegVolumetriaVelExt", new object[] { value.equipamento, value.faixa, value.data, value.periodoIni,
+                        value.periodoFim, value.intervaloVel, value.Quantidade.ToString(), value.domEnvio });
                 else ValidaDados.checaLog("Erro (abreConn): " + cmdBD.SError);
                 // Fechamento da base de dados
                 cmdBD.fechaConn();

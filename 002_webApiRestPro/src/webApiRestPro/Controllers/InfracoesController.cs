@@ -79,6 +79,7 @@ namespace webApiRestPro.Controllers
                                     code = HttpStatusCode.InternalServerError;
                                     sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: Acesso I/O Negado\"}";
                                     ValidaDados.checaLog("Erro (Post): " + sRet);
+                                    return Request.CreateResponse(code, JObject.Parse(sRet));
                                 }
                                 
                                 string sPastaImagem = sNomeImagem;
@@ -109,6 +110,7 @@ namespace webApiRestPro.Controllers
 
                                     byte[] bImg = Convert.FromBase64String(value.imagemBase64);
 
+                                    bool bSalva = false;
                                     try
                                     {
                                         // An older file of the same name is removed first; a
@@ -116,16 +118,17 @@ namespace webApiRestPro.Controllers
                                         try { File.Delete(sNomeImagem); }
                                         catch { }
                                         File.WriteAllBytes(sNomeImagem, bImg);
+                                        bSalva = true;
                                     }
                                     catch
                                     {
                                     }
-                                    // Success is judged by the file existing after the write,
-                                    // since write errors are swallowed above.
-                                    if (File.Exists(sNomeImagem))
+                                    // Success is judged by the write itself, since write errors
+                                    // are swallowed above.
+                                    if (bSalva)
                                     {
                                         code = HttpStatusCode.OK;
-                                        sRet = "{\"codigo\":1,\"mensagem\":\"" + sRet1 + "\"}";
+                                        sRet = "{\"codigo\":1,\"mensagem\":" + JsonConvert.ToString(sRet1) + "}";
                                         if (bDebug)
                                             ValidaDados.checaLog("Imagem Salva:" + sNomeImagem);
 
@@ -153,7 +156,8 @@ namespace webApiRestPro.Controllers
                                     else
                                     {
                                         sLog = "Não foi possivel Salvar Imagem";
-                                        sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + sLog.Replace("Erro: ","") + "\"}";
+                                        code = HttpStatusCode.InternalServerError;
+                                        sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + sLog.Replace("Erro: ","")) + "}";
                                         // code is never set to ServiceUnavailable in this method,
                                         // so this branch always runs here.
                                         if (code != HttpStatusCode.ServiceUnavailable)
@@ -216,7 +220,7 @@ namespace webApiRestPro.Controllers
                                     // Reached when a path check failed ("Dados Inválidos") or the
                                     // database did not answer with OK; sRet1 then holds that text
                                     // or the procedure's reply.
-                                    sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + sRet1 + "\"}";
+                                    sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + sRet1) + "}";
                                     code = HttpStatusCode.BadRequest;
 
                                     ValidaDados.checaLog("Erro (BD): " + cmdBD.SError);
@@ -243,7 +247,7 @@ namespace webApiRestPro.Controllers
                         {
                             // Non-empty result from checaJsonInfracoes is a validation message and
                             // is wrapped as the error text.
-                            sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + sRet + "\"}";
+                            sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + sRet) + "}";
                             code = HttpStatusCode.BadRequest;
                             ValidaDados.checaLog("Erro (Post): " + sRet);
                             if (bSalvaJsonErro)
@@ -274,16 +278,14 @@ namespace webApiRestPro.Controllers
                     }
                     catch (Exception e)
                     {
-                        // e.Message is joined into the JSON text unescaped; a quote in it would
-                        // make JObject.Parse below throw.
-                        sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + e.Message + "\"}";
+                        sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + e.Message) + "}";
                         code = HttpStatusCode.InternalServerError;
                         ValidaDados.checaLog("Erro (Post): " + sRet);
                     }
                 }
                 catch (Exception ex)
                 {
-                    sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + ex.Message + "\"}";
+                    sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + ex.Message) + "}";
                     code = HttpStatusCode.BadRequest;
                     ValidaDados.checaLog("Erro (Post): " + sRet);
                 }

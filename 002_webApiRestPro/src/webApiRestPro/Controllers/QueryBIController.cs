@@ -87,13 +87,10 @@ namespace webApiRestPro.Controllers
 
             HttpRequest httpRequest = HttpContext.Current.Request;
 
-            var sval = httpRequest.RawUrl.Split('?');
-            string sParam = sval[sval.Length - 1].Replace("%20", " ");
-            var sval2 = sParam.Split('&');
             ConsultaBD value = new ConsultaBD();
-            value.Consulta = sval2[0].Split('=')[1];
-            value.Paramentros = sval2[1].Split('=')[1];
-            value.Tipo = sval2[2].Split('=')[1];
+            value.Consulta = httpRequest.QueryString["Consulta"];
+            value.Paramentros = httpRequest.QueryString["Paramentros"];
+            value.Tipo = httpRequest.QueryString["Tipo"];
             return procPost(value);
         }
 
@@ -110,7 +107,7 @@ namespace webApiRestPro.Controllers
                 }
                 catch (Exception e )
                 {
-                    sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + e.Message + "\"}";
+                    sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + e.Message) + "}";
                     code = HttpStatusCode.BadRequest;
                     ValidaDados.checaLog("Erro (Post): " + sRet);
                 }
@@ -145,7 +142,7 @@ namespace webApiRestPro.Controllers
                 string sTipo = value.Tipo.ToUpper();
 
                 sRet = cmd.checaJsonBD(obj);
-                if (sRet == "" && (sTipo == "D" || sTipo == "J" || sTipo == "X" || sTipo=="L"))
+                if (sRet == "" && (sTipo == "D" || sTipo == "J" || sTipo == "X" || sTipo=="L" || sTipo == "E" || sTipo == "V"))
                 {
                     string sServer = ConfigurationManager.AppSettings["ServidorBI"].ToString();
                     string sDB = ConfigurationManager.AppSettings["BancoBI"].ToString();
@@ -179,10 +176,10 @@ namespace webApiRestPro.Controllers
                                         jsonText = ConvertJsonDb.clsConvertJsonDb.dataSetToJsonTable(myResultSet).ToString();
                                         if (sTipo == "D")
                                         {
-                                            byte[] bData = System.Text.Encoding.ASCII.GetBytes(jsonText);
+                                            byte[] bData = System.Text.Encoding.UTF8.GetBytes(jsonText);
                                             byte[] compressed = Compress(bData);
                                             double dShort = (double)bData.Length / (double)compressed.Length;
-                                            sPerc = Math.Round(100 - (dShort * 10), 2) + "%";
+                                            sPerc = Math.Round(100 - (100 / dShort), 2) + "%";
                                             jsonText = Convert.ToBase64String(compressed);
                                         }
 
@@ -190,7 +187,11 @@ namespace webApiRestPro.Controllers
                                         if (sTipo == "D") sRet = "{\"codigo\":1,\"result\":\"" + jsonText + "\", \"Compac\":\"" + sPerc + "\"}";
                                         else sRet = "{\"codigo\":1,\"result\":" + jsonText + "}";
                                     }
-                                    else sRet = "{\"codigo\":-1,\"result\":\"" + cmdBD.SError.Replace("Procedure", "Query") + "\"}";
+                                    else
+                                    {
+                                        sRet = "{\"codigo\":-1,\"result\":" + JsonConvert.ToString(cmdBD.SError.Replace("Procedure", "Query")) + "}";
+                                        code = HttpStatusCode.BadRequest;
+                                    }
                                 }
                                 else // Xml
                                 {
@@ -207,20 +208,24 @@ namespace webApiRestPro.Controllers
                                                     byte[] compressed = Compress(bData);
                                                     jsonText = Convert.ToBase64String(compressed);
                                                     double dShort = (double)bData.Length / (double)compressed.Length;
-                                                    sPerc = Math.Round(100 - (dShort * 10), 2) + "%";
+                                                    sPerc = Math.Round(100 - (100 / dShort), 2) + "%";
                                                     sRet = "{\"codigo\":1,\"result\":\"" + jsonText + "\", \"Compac\":\"" + sPerc + "\"}";
                                                 }
                                                 else
                                                 {
                                                     myResultSet.WriteXml(outStream, XmlWriteMode.WriteSchema);
                                                     jsonText = System.Text.Encoding.UTF8.GetString(outStream.ToArray());
-                                                    jsonText = jsonText.Replace("\"", "").Replace("\r\n", "");// Retira caracteres de controle do XML
-                                                    sRet = "{\"codigo\":1,\"result\":\"" + jsonText + "\"}";
+                                                    jsonText = jsonText.Replace("\r\n", "");// Retira caracteres de controle do XML
+                                                    sRet = "{\"codigo\":1,\"result\":" + JsonConvert.ToString(jsonText) + "}";
                                                 }
                                             }
                                             code = HttpStatusCode.OK;
                                         }
-                                        else sRet = "{\"codigo\":-1,\"result\":\"" + cmdBD.SError.Replace("Procedure", "Query") + "\"}";
+                                        else
+                                        {
+                                            sRet = "{\"codigo\":-1,\"result\":" + JsonConvert.ToString(cmdBD.SError.Replace("Procedure", "Query")) + "}";
+                                            code = HttpStatusCode.BadRequest;
+                                        }
                                     }
                                 }
                                 obj = JObject.Parse(sRet);
@@ -234,30 +239,34 @@ namespace webApiRestPro.Controllers
                         }
                         else
                         {
-                            if (value.Tipo == "E") sRet = cmdBD.ExecmdProc(value.Consulta, value.Paramentros).Replace("Procedure", "Query");// ExecmdProc(sCaption,ProcedureConsulta)
-                            if (value.Tipo == "V") sRet = cmdBD.Exevalue(value.Consulta, value.Paramentros).Replace("Procedure", "Query");
+                            if (sTipo == "E") sRet = cmdBD.ExecmdProc(value.Consulta, value.Paramentros).Replace("Procedure", "Query");// ExecmdProc(sCaption,ProcedureConsulta)
+                            if (sTipo == "V") sRet = cmdBD.Exevalue(value.Consulta, value.Paramentros).Replace("Procedure", "Query");
                         }
 
                         // Fechamento da base de dados
                         cmdBD.fechaConn();
                     }
-                    else ValidaDados.checaLog("Erro (abreConn): " + cmdBD.SError);
+                    else
+                    {
+                        sRet = cmdBD.SError;
+                        ValidaDados.checaLog("Erro (abreConn): " + cmdBD.SError);
+                    }
 
                     code = HttpStatusCode.OK;
 
                     if (sRet.ToLower().Contains("erro"))
                     {
-                        sRet = "{\"codigo\":-1,\"result\":\"" + sRet + "\"}";
+                        sRet = "{\"codigo\":-1,\"result\":" + JsonConvert.ToString(sRet) + "}";
                         code = HttpStatusCode.BadRequest;
                         ValidaDados.checaLog("Erro (Post): " + sRet);
                         json = JsonConvert.SerializeObject(value);
                         ValidaDados.checaLog("Erro (value): " + json);
                     }
-                    else sRet = "{\"codigo\":1,\"result\":\"" + sRet + "\"}";
+                    else sRet = "{\"codigo\":1,\"result\":" + JsonConvert.ToString(sRet) + "}";
                 }
                 else
                 {
-                    if (sRet != "") sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + sRet + "\"}";
+                    if (sRet != "") sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + sRet) + "}";
                     else sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: PARÂMETRO INVÁLIDO: " + sTipo + "\"}";
                     code = HttpStatusCode.BadRequest;
                     ValidaDados.checaLog("Erro (Post): " + sRet);
@@ -265,9 +274,10 @@ namespace webApiRestPro.Controllers
             }
             catch (Exception e)
             {
-                sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + e.Message + "\"}";
+                sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + e.Message) + "}";
                 code = HttpStatusCode.InternalServerError;
                 ValidaDados.checaLog("Erro (Post): " + sRet);
+                cmdBD.fechaConn();
             }
             obj = JObject.Parse(sRet);
             return Request.CreateResponse(code, obj);

@@ -134,10 +134,10 @@ namespace webApiRestPro.Controllers
                                                 jsonString = clsConvertJsonDb.dataSetToJsonTable(dts).ToString();
 
                                                 if (sTipo == "D") {
-                                                    byte[] bjsonString = System.Text.Encoding.ASCII.GetBytes(jsonString);
+                                                    byte[] bjsonString = System.Text.Encoding.UTF8.GetBytes(jsonString);
                                                     byte[] bjsonString2 = Compress(bjsonString);
                                                     double dCompress = (double)bjsonString.Length / (double)bjsonString2.Length;
-                                                    sCompress = Math.Round((100 - (dCompress * 10)), 2).ToString() + "%";
+                                                    sCompress = Math.Round((100 - (100 / dCompress)), 2).ToString() + "%";
                                                     jsonString = Convert.ToBase64String(bjsonString2);
                                                 }
                                                 else
@@ -150,7 +150,10 @@ namespace webApiRestPro.Controllers
                                                     sRet = "{\"codigo\":1,\"result\":" + jsonString + "}";
                                             }
                                             else
-                                                sRet = "{\"codigo\":-1,\"result\":\"" + cmdBD.SError.Replace("Procedure", "Query") + "\"}";
+                                            {
+                                                sRet = "{\"codigo\":-1,\"result\":" + JsonConvert.ToString(cmdBD.SError.Replace("Procedure", "Query")) + "}";
+                                                code = HttpStatusCode.BadRequest;
+                                            }
                                         }
                                         else
                                         {
@@ -163,13 +166,16 @@ namespace webApiRestPro.Controllers
                                                     byte[] bDS2 = Compress(bDS);
                                                     jsonString = Convert.ToBase64String(bDS2);
                                                     double dCompress = (double)bDS.Length / (double)bDS2.Length;
-                                                    sCompress = Math.Round((100 - (dCompress * 10)), 2).ToString() + "%";
+                                                    sCompress = Math.Round((100 - (100 / dCompress)), 2).ToString() + "%";
                                                 }
                                                 code = HttpStatusCode.OK;
                                                 sRet = "{\"codigo\":1,\"result\":\"" + jsonString + "\", \"Compac\":\"" + sCompress + "\"}";
                                             }
                                             else
-                                                sRet = "{\"codigo\":-1,\"result\":\"" + cmdBD.SError.Replace("Procedure", "Query") + "\"}";
+                                            {
+                                                sRet = "{\"codigo\":-1,\"result\":" + JsonConvert.ToString(cmdBD.SError.Replace("Procedure", "Query")) + "}";
+                                                code = HttpStatusCode.BadRequest;
+                                            }
                                         }
                                         obJ = JObject.Parse(sRet);
                                         cmdBD.fechaConn();
@@ -183,38 +189,41 @@ namespace webApiRestPro.Controllers
                                     sRet = cmdBD.Exevalue(value.Consulta, value.Paramentros).ToString().Replace("Procedure", "Query");
                             }
                             else
+                            {
+                                sRet = cmdBD.SError;
                                 ValidaDados.checaLog("Erro (abreConn): " + cmdBD.SError);
+                            }
 
                             code = HttpStatusCode.OK;
 
                             if (sRet.ToLower().Contains("erro"))
                             {
-                                sRet = "{\"codigo\":-1,\"result\":\"" + sRet + "\"}";
+                                sRet = "{\"codigo\":-1,\"result\":" + JsonConvert.ToString(sRet) + "}";
                                 code = HttpStatusCode.BadRequest;
                                 ValidaDados.checaLog("Erro (Post): " + sRet);
                                 sJson = JsonConvert.SerializeObject(value);
                                 ValidaDados.checaLog("Erro (value): " + sJson);
                             }
                             else
-                                sRet = "{\"codigo\":1,\"result\":\"" + sRet + "\"}";
+                                sRet = "{\"codigo\":1,\"result\":" + JsonConvert.ToString(sRet) + "}";
                         }
                         else
                         {
-                            sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + sRet + "\"}";
+                            sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + sRet) + "}";
                             code = HttpStatusCode.BadRequest;
                             ValidaDados.checaLog("Erro (Post): " + sRet);
                         }
                     }
                     catch (Exception e)
                     {
-                        sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + e.Message + "\"}";
+                        sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + e.Message) + "}";
                         code = HttpStatusCode.InternalServerError;
                         ValidaDados.checaLog("Erro (Post): " + sRet);
                     }
                 }
                 catch (Exception ex)
                 {
-                    sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + ex.Message + "\"}";
+                    sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + ex.Message) + "}";
                     code = HttpStatusCode.BadRequest;
                     ValidaDados.checaLog("Erro (Post): " + sRet);
                 }
@@ -261,6 +270,7 @@ namespace webApiRestPro.Controllers
             if (cmdBD.abreConn())
             {
                 using (DataSet dts = cmdBD.Execsel("PPSelLaneKey", sPar, false))
+                if (dts.Tables.Count > 0 && dts.Tables[0].Rows.Count > 0)
                 {
                     sURL = dts.Tables[0].Rows[0]["UrlServer"].ToString();
                     sKey = dts.Tables[0].Rows[0]["LaneKey"].ToString();

@@ -57,7 +57,7 @@ namespace webApiRestPro.Controllers
                             }
                             else
                             {
-                                sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + sErro + "\"}";
+                                sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + sErro) + "}";
                                 if (bDebug)
                                     ValidaDados.checaLog("Erro       : " + value.Camera.Numero.ToString() + "/" + value.Placa);
                                 code = HttpStatusCode.BadRequest;
@@ -86,21 +86,21 @@ namespace webApiRestPro.Controllers
                         {
                             if (bDebug)
                                 ValidaDados.checaLog("Erro       :" + value.Camera.Numero.ToString() + "/" + value.Placa);
-                            sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + sRet + "\"}";
+                            sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + sRet) + "}";
                             code = HttpStatusCode.BadRequest;
                             ValidaDados.checaLog("Erro (Post): " + sRet);
                         }
                     }
                     catch (Exception e)
                     {
-                        sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + e.Message + "\"}";
+                        sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + e.Message) + "}";
                         code = HttpStatusCode.InternalServerError;
                         ValidaDados.checaLog("Erro (Post): " + sRet);
                     }
                 }
                 catch (Exception ex)
                 {
-                    sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + ex.Message + "\"}";
+                    sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + ex.Message) + "}";
                     code = HttpStatusCode.BadRequest;
                     ValidaDados.checaLog("Erro (Post): " + sRet);
                 }

@@ -123,9 +123,8 @@ namespace webApiRestPro.Controllers
                                     { Priority = System.Threading.ThreadPriority.Normal, IsBackground = true }.Start();
 
                                     // Any "Erro: " prefix is removed so the message is not
-                                    // doubled. vErrSend is inserted without JSON escaping, so a
-                                    // quote in it would make the JObject.Parse below throw.
-                                    sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + vErrSend.Replace("Erro: ", "") + "\"}";
+                                    // doubled.
+                                    sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + vErrSend.Replace("Erro: ", "")) + "}";
 
                                     // A 503 response only gets a short log and no saved JSON.
                                     if (code != HttpStatusCode.ServiceUnavailable)
@@ -189,9 +188,7 @@ namespace webApiRestPro.Controllers
                         }
                         else
                         {
-                            // The validator's text is placed inside the JSON string unescaped, so
-                            // it must not contain quotes.
-                            sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + sRet + "\"}";
+                            sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + sRet) + "}";
                             code = HttpStatusCode.BadRequest;
                             ValidaDados.checaLog("Erro (Post): " + sRet);
                             if (bSaveErrJson)
@@ -218,9 +215,7 @@ namespace webApiRestPro.Controllers
                     }
                     catch (Exception ex)
                     {
-                        // The exception message is embedded without escaping, and a quote in it
-                        // breaks the final parse.
-                        sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + ex.Message + "\"}";
+                        sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + ex.Message) + "}";
                         code = HttpStatusCode.InternalServerError;
                         ValidaDados.checaLog("Erro (Post): " + sRet);
                     }
@@ -228,7 +223,7 @@ namespace webApiRestPro.Controllers
                 }
                 catch (Exception ex)
                 {
-                    sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: " + ex.Message + "\"}";
+                    sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + ex.Message) + "}";
                     code = HttpStatusCode.BadRequest;
                     ValidaDados.checaLog("Erro (Post): " + sRet);
                 }
@@ -360,7 +355,7 @@ namespace webApiRestPro.Controllers
 
         /// <summary>
         /// Reads UrlServer, LaneKey and EnvOnline ("s" means online) from the first row of
-        /// SelLaneKey. An empty result throws, which is logged and returns false.
+        /// SelLaneKey. An empty result leaves them empty, which is logged and returns false.
         /// </summary>
         private bool IniciaParam(Fluxo value, ref string sURL, ref string sKey, ref bool bEnviOnline)
         {
@@ -378,6 +373,7 @@ namespace webApiRestPro.Controllers
                 if (cmdBD.abreConn())
                 {
                     using (DataSet ds = cmdBD.Execsel("SelLaneKey", vParam, false))
+                    if (ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
                     {
                         sURL = ds.Tables[0].Rows[0]["UrlServer"].ToString();
                         sKey = ds.Tables[0].Rows[0]["LaneKey"].ToString();

@@ -73,6 +73,7 @@ namespace webApiRestPro.Services
                 {
                     cmd.sqlConnectionString = "Data Source=" + sServidorSql + ";Initial Catalog=" + sBancoSql + ";Persist Security Info=True;Password=YOUR_DB_PASSWORD; User ID=YOUR_DB_USER; Connection Timeout=360";
                     cmd.abreConn();
+                    sRetorno = cmd.Exevalue(sProc, new object[] { sPlaca });
                 }
                 else
                 {
@@ -121,9 +122,9 @@ namespace webApiRestPro.Services
                 string sRetorno = Valcmd("ValidaVeic", "'" + sPlaca.Replace("'", "''") + "'");
 
                 if (!sRetorno.Contains("Erro"))
-                    retorno = "{\"codigo\":" + sRetorno + ",\"mensagem\":\"" + strMensagem + "\"" + ",\"placa\":\"" + sPlaca + "\"}";
+                    retorno = "{\"codigo\":" + sRetorno + ",\"mensagem\":\"" + strMensagem + "\"" + ",\"placa\":" + JsonConvert.ToString(sPlaca) + "}";
                 else
-                    retorno = "{\"codigo\":" + "-1" + ",\"mensagem\":\"" + sRetorno + "\"" + ",\"placa\":\"" + sPlaca + "\"}";
+                    retorno = "{\"codigo\":" + "-1" + ",\"mensagem\":\"" + sRetorno + "\"" + ",\"placa\":" + JsonConvert.ToString(sPlaca) + "}";
 
                 return retorno;
             }
@@ -145,9 +146,9 @@ namespace webApiRestPro.Services
                 string sRetorno = ValcmdV2("ValidaVeic", model.Placa, model.DataPesquisa.ToString("yyyy-MM-dd"));
 
                 if (!sRetorno.Contains("Erro"))
-                    retorno = "{\"codigo\":" + sRetorno + ",\"mensagem\":\"" + strMensagem + "\"" + ",\"placa\":\"" + model.Placa + "\"}";
+                    retorno = "{\"codigo\":" + sRetorno + ",\"mensagem\":\"" + strMensagem + "\"" + ",\"placa\":" + JsonConvert.ToString(model.Placa) + "}";
                 else
-                    retorno = "{\"codigo\":" + "-1" + ",\"mensagem\":\"" + sRetorno + "\"" + ",\"placa\":\"" + model.Placa + "\"}";
+                    retorno = "{\"codigo\":" + "-1" + ",\"mensagem\":\"" + sRetorno + "\"" + ",\"placa\":" + JsonConvert.ToString(model.Placa) + "}";
 
                 return retorno;
         }
@@ -173,9 +174,9 @@ namespace webApiRestPro.Services
                 string sRetorno = Valcmd("DeletaVeic", "'" + sPlaca.Replace("'", "''") + "'");
 
                 if (!sRetorno.Contains("Erro"))
-                    retorno = "{\"codigo\":" + sRetorno + ",\"mensagem\":\"" + strMensagem + "\"" + ",\"placa\":\"" + sPlaca + "\"}";
+                    retorno = "{\"codigo\":" + sRetorno + ",\"mensagem\":\"" + strMensagem + "\"" + ",\"placa\":" + JsonConvert.ToString(sPlaca) + "}";
                 else
-                    retorno = "{\"codigo\":" + "-1" + ",\"mensagem\":\"" + sRetorno + "\"" + ",\"placa\":\"" + sPlaca + "\"}";
+                    retorno = "{\"codigo\":" + "-1" + ",\"mensagem\":\"" + sRetorno + "\"" + ",\"placa\":" + JsonConvert.ToString(sPlaca) + "}";
 
                 return retorno;
             }
@@ -209,9 +210,9 @@ namespace webApiRestPro.Services
                 string sRetorno = Valcmd("CadastraVeic", "'" + sPlaca.Replace("'", "''") + "'");
 
                 if (!sRetorno.Contains("Erro"))
-                    retorno = "{\"codigo\":" + sRetorno + ",\"mensagem\":\"" + strMensagem + "\"" + ",\"placa\":\"" + sPlaca + "\"}";
+                    retorno = "{\"codigo\":" + sRetorno + ",\"mensagem\":\"" + strMensagem + "\"" + ",\"placa\":" + JsonConvert.ToString(sPlaca) + "}";
                 else
-                    retorno = "{\"codigo\":" + "-1" + ",\"mensagem\":\"" + sRetorno + "\"" + ",\"placa\":\"" + sPlaca + "\"}";
+                    retorno = "{\"codigo\":" + "-1" + ",\"mensagem\":\"" + sRetorno + "\"" + ",\"placa\":" + JsonConvert.ToString(sPlaca) + "}";
 
                 return retorno;
             }
@@ -343,7 +344,7 @@ namespace webApiRestPro.Services
                 code = System.Net.HttpStatusCode.OK;
 
                 if (strok.Contains("JSon"))
-                    retorno = "{\"codigo\":" + "-1" + ",\"mensagem\":\"" + strok + "\"" + ",\"placa\":\"" + sPlaca + "\"}";
+                    retorno = "{\"codigo\":" + "-1" + ",\"mensagem\":\"" + strok + "\"" + ",\"placa\":" + JsonConvert.ToString(sPlaca) + "}";
                 else
                 {
                     try
@@ -355,7 +356,7 @@ namespace webApiRestPro.Services
                     {
                     }
 
-                    retorno = "{\"codigo\":" + "-1" + ",\"mensagem\":\"" + strok + "\"" + ",\"placa\":\"" + sPlaca + "\"}";
+                    retorno = "{\"codigo\":" + "-1" + ",\"mensagem\":\"" + strok + "\"" + ",\"placa\":" + JsonConvert.ToString(sPlaca) + "}";
                 }
 
             }
@@ -369,10 +370,10 @@ namespace webApiRestPro.Services
 
                     string sValor = jSon["placa"].ToString();
                     if (!validaPlaca(sValor))
-                        strok = strok + (retorno != "" ? ";" : "") + " Placa Inválida";
+                        strok = strok + (strok != "" ? ";" : "") + " Placa Inválida";
                     sValor = jSon["key"].ToString();
                     if (!validaKey(sValor))
-                        strok = strok + (retorno != "" ? ";" : "") + " key Inválida " + sValor;
+                        strok = strok + (strok != "" ? ";" : "") + " key Inválida " + sValor;
 
                     if (strok != "")
                     {
@@ -387,7 +388,7 @@ namespace webApiRestPro.Services
                         {
                         }
 
-                        retorno = "{\"codigo\":" + "-1" + ",\"mensagem\":\"" + strok + "\"" + ",\"placa\":\"" + sPlaca + "\"}";
+                        retorno = "{\"codigo\":" + "-1" + ",\"mensagem\":\"" + strok + "\"" + ",\"placa\":" + JsonConvert.ToString(sPlaca) + "}";
                     }
                 }
                 catch (Exception e)
@@ -412,7 +413,7 @@ namespace webApiRestPro.Services
                 code = System.Net.HttpStatusCode.OK;
 
                 if (strok.Contains("JSon"))
-                    retorno = "{\"codigo\":" + "3" + ",\"mensagem\":\"" + strok + "\"" + ",\"placa\":\"" + sPlaca + "\"}";
+                    retorno = "{\"codigo\":" + "3" + ",\"mensagem\":\"" + strok + "\"" + ",\"placa\":" + JsonConvert.ToString(sPlaca) + "}";
                 else
                 {
                     try
@@ -424,7 +425,7 @@ namespace webApiRestPro.Services
                     {
                     }
 
-                    retorno = "{\"codigo\":" + "1" + ",\"mensagem\":\"" + strok + "\"" + ",\"placa\":\"" + sPlaca + "\"}";
+                    retorno = "{\"codigo\":" + "1" + ",\"mensagem\":\"" + strok + "\"" + ",\"placa\":" + JsonConvert.ToString(sPlaca) + "}";
                 }
 
             }
@@ -438,25 +439,25 @@ namespace webApiRestPro.Services
 
                     string sValor = jSon["placa"].ToString();
                     if (!validaPlaca(sValor))
-                        strok = strok + (retorno != "" ? ";" : "") + " Placa Inválida";
+                        strok = strok + (strok != "" ? ";" : "") + " Placa Inválida";
                     sValor = jSon["velocidade"].ToString();
                     if (!validaNumero(sValor))
-                        strok = strok + (retorno != "" ? ";" : "") + " velocidade Inválida";
+                        strok = strok + (strok != "" ? ";" : "") + " velocidade Inválida";
                     sValor = jSon["dataHora"].ToString();
                     if (!validaData(sValor))
-                        strok = strok + (retorno != "" ? ";" : "") + " dataHora Inválida";
+                        strok = strok + (strok != "" ? ";" : "") + " dataHora Inválida";
                     sValor = jSon["key"].ToString();
                     if (!validaKey(sValor))
-                        strok = strok + (retorno != "" ? ";" : "") + " key Inválida";
+                        strok = strok + (strok != "" ? ";" : "") + " key Inválida";
                     sValor = jSon["camera"]["numero"].ToString();
                     if (!validaNumero(sValor))
-                        strok = strok + (retorno != "" ? ";" : "") + " numero Inválida";
+                        strok = strok + (strok != "" ? ";" : "") + " numero Inválida";
                     sValor = jSon["camera"]["latitude"].ToString();
                     if (!validaNumero(sValor))
-                        strok = strok + (retorno != "" ? ";" : "") + " latitude Inválida";
+                        strok = strok + (strok != "" ? ";" : "") + " latitude Inválida";
                     sValor = jSon["camera"]["longitude"].ToString();
                     if (!validaNumero(sValor))
-                        strok = strok + (retorno != "" ? ";" : "") + " longitude Inválida";
+                        strok = strok + (strok != "" ? ";" : "") + " longitude Inválida";
 
 
                     if (strok != "")
@@ -472,7 +473,7 @@ namespace webApiRestPro.Services
                         {
                         }
 
-                        retorno = "{\"codigo\":" + "-1" + ",\"mensagem\":\"" + strok + "\"" + ",\"placa\":\"" + sPlaca + "\"}";
+                        retorno = "{\"codigo\":" + "-1" + ",\"mensagem\":\"" + strok + "\"" + ",\"placa\":" + JsonConvert.ToString(sPlaca) + "}";
                     }
                 }
                 catch (Exception e)

@@ -117,12 +117,13 @@ namespace webApiRestPro.Services
             string sret = "";
             try
             {
-                // In SQL Server mode, this only opens and closes the connection and returns "", so
-                // ValcmdV2 only gives a result through SQLite.
+                // In SQL Server mode the procedure checks the plate alone: the table holds only the
+                // plates that AtualizaBancoDados loaded as valid now.
                 if (sServidorSql != "")
                 {
                     cmd.sqlConnectionString = "Data Source=" + sServidorSql + ";Initial Catalog=" + sBancoSql + ";Persist Security Info=True;Password=<password>; User ID=<user>; Connection Timeout=360";
                     cmd.abreConn();
+                    sret = cmd.Exevalue(sProc, new object[] { sPlaca });
 
                 }
                 else
@@ -345,7 +346,7 @@ namespace webApiRestPro.Services
 
         /// <summary>
         /// This reverses Compress: the first four bytes give the output size, and the rest is GZip.
-        /// It makes a single Read call into a buffer of exactly that size.
+        /// It reads into a buffer of exactly that size until the buffer is full.
         /// </summary>
         public static byte[] Decompress2(byte[] gzBuffer)
         {
@@ -357,7 +358,8 @@ namespace webApiRestPro.Services
 
             ms.Position = 0;
             System.IO.Compression.GZipStream zip = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionMode.Decompress);
-            zip.Read(buffer, 0, buffer.Length);
+            int lidos = 0, n;
+            while (lidos < buffer.Length && (n = zip.Read(buffer, lidos, buffer.Length - lidos)) > 0) lidos += n;
 
             return buffer;
         }
@@ -391,22 +393,24 @@ namespace webApiRestPro.Services
                 result = regLaco(sproc, sparm);
 
                 // On success the procedure's return value is a relative path, without extension,
-                // under sPathImagens, where the image is stored. Any result that contains "erro",
-                // in any case, is treated as a failure, including the "Erro BD:" text from
-                // regLaco.
-                if (!result.ToLower().Contains("erro"))
+                // under sPathImagens, where the image is stored. An empty result (nothing was
+                // stored) or any result that contains "erro", in any case, is treated as a
+                // failure, including the "Erro BD:" text from regLaco.
+                if (result != "" && !result.ToLower().Contains("erro"))
                 {
                     string sPath = System.IO.Path.GetDirectoryName(sPathImagens + result);
                     if (!System.IO.Directory.Exists(sPath)) System.IO.Directory.CreateDirectory(sPath);
                     // A null bImagem makes WriteAllBytes throw, and the catch then returns code
                     // 500 and logs "Imagem Null". By then the row has already been inserted.
                     System.IO.File.WriteAllBytes(sPathImagens + result + ".jpg", bImagem);
-                    // code is only set on success and on an exception; on the database-error
-                    // branch it keeps whatever value the caller passed in.
                     result = "{\"codigo\":1,\"mensagem\":\"Sucesso\"}";
                     code = HttpStatusCode.OK;
                 }
-                else result = "{\"codigo\":-1,\"mensagem\":\"Erro: " + result + "\"}";
+                else
+                {
+                    result = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + result) + "}";
+                    code = HttpStatusCode.BadRequest;
+                }
 
 
 
@@ -435,7 +439,7 @@ namespace webApiRestPro.Services
                 th.Start();
 
 
-                result = "{\"codigo\":-1,\"mensagem\":\"Erro: " + ex.Message + "\"}";
+                result = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + ex.Message) + "}";
             }
             return result;
 
