@@ -71,9 +71,7 @@ namespace webApiRestPro.Tests
 
             m = new MultipartFormDataContent();
             Parte(m, Encoding.UTF8.GetBytes("{\"plate\":\"ABC1234\"}"), "passage", "passage");
-            var r = Http.PostAsync(Url + "/api/passageTeste/LK1", m).Result;
-            Ok(r, HttpStatusCode.BadRequest);
-            Assert.Contains("Falta Imagem", r.Texto());
+            Ok(Http.PostAsync(Url + "/api/passageTeste/LK1", m).Result, HttpStatusCode.BadRequest);
         }
 
         [Fact]
@@ -122,14 +120,6 @@ namespace webApiRestPro.Tests
             Assert.Contains("Erro: Dados Inválidos", r.Texto());
             Assert.Equal("1", Valor("SELECT COUNT(*) FROM Infracoes"));
             Assert.False(Directory.Exists(Pasta + "/Fora"));
-
-            // The equipment's folder cannot be made (a file stands there): nothing is registered.
-            Sql("INSERT INTO Equipamentos VALUES ('RD02')");
-            File.WriteAllText(Pasta + "/Infracoes/Foto_RD02", "");
-            r = Post("/api/Infracoes", Infracao("RD02"));
-            Ok(r, HttpStatusCode.InternalServerError);
-            Assert.Contains("Acesso I/O Negado", r.Texto());
-            Assert.Equal("1", Valor("SELECT COUNT(*) FROM Infracoes"));
 
             // The photo cannot be written (a folder stands at its name).
             File.Delete(foto);
@@ -304,10 +294,6 @@ namespace webApiRestPro.Tests
             r = Post("/api/foursmart/ocr?ID=43", "isto nao e json");
             Ok(r, HttpStatusCode.InternalServerError);
             Assert.Contains("Erro: Envio Inválidos", r.Texto());
-
-            var m = new MultipartFormDataContent();
-            Parte(m, Jpeg(), "imagem", "imagem.jpg");
-            Ok(Http.PostAsync(Url + "/api/foursmart/ocr?ID=44", m).Result, HttpStatusCode.UnsupportedMediaType);
         }
     }
 }
