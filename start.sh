@@ -4,7 +4,7 @@
 # (stubs/Servidores, on 127.0.0.1:8090). Everything runs in the background; "bash start.sh stop" ends it.
 set -e
 top=$(cd "$(dirname "$0")" && pwd)
-site=$top/002_webApiRestPro/src/webApiRestPro
+site=$top/src/webApiRestPro
 run=${BACKEND_RUN_DIR:-/tmp/backend-run}
 mkdir -p "$run"
 for p in "$run"/*.pid; do [ -f "$p" ] && { kill "$(cat "$p")" 2>/dev/null || true; rm -f "$p"; }; done

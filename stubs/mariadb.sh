@@ -18,4 +18,4 @@ if ! ping; then
   for i in $(seq 100); do ping && break; sleep 0.2; done
 fi
 mariadb --protocol=tcp -h127.0.0.1 -uanyone -e "CREATE DATABASE IF NOT EXISTS Trafego"
-mariadb --protocol=tcp -h127.0.0.1 -uanyone Trafego < "$top/002_webApiRestPro/src/webApiRestPro/App_Data/Trafego.sql"
+mariadb --protocol=tcp -h127.0.0.1 -uanyone Trafego < "$top/src/webApiRestPro/App_Data/Trafego.sql"
