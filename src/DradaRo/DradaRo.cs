@@ -213,9 +213,9 @@ namespace DradaRo
         /// </summary>
         public string BasicPost(string url,object content)
         {
-            Uri PARQuri = new Uri(url);
-            if (client == null) client = new RestClient(PARQuri);
-            client.BaseUrl = PARQuri;
+            Uri uri = new Uri(url);
+            if (client == null) client = new RestClient(uri);
+            client.BaseUrl = uri;
 
             // -1 as Timeout leaves the request without a client-side limit.
             client.Timeout = -1;

@@ -57,26 +57,26 @@ namespace webApiRestPro.Controllers
                             if (bDebug) ValidaDados.checaLog("Inicia VolVel: " + value.equipamento + "/" + value.faixa.ToString());
 
                             // Gravacao de log do sistema
-                            string sRetEval1 = "";
-                            if (RegistraVolVel(value, ref sRetEval1))
+                            string sRetRegistro = "";
+                            if (RegistraVolVel(value, ref sRetRegistro))
                             {
-                                if (bDebug) ValidaDados.checaLog("Registro: " + sRetEval1);
-                                DateTime dtl = Convert.ToDateTime(value.data);
+                                if (bDebug) ValidaDados.checaLog("Registro: " + sRetRegistro);
+                                DateTime dt = Convert.ToDateTime(value.data);
                                 code = HttpStatusCode.OK;
-                                sRet = "{\"codigo\":1,\"mensagem\":" + JsonConvert.ToString(sRetEval1) + "}";
+                                sRet = "{\"codigo\":1,\"mensagem\":" + JsonConvert.ToString(sRetRegistro) + "}";
 
                                 if (bSalvaJson)
                                 {
-                                    string sDir1 = ConfigurationManager.AppSettings["pathJson"] + "\\Logs\\";
-                                    DateTime dlDH = DateTime.Now;
-                                    string sMilil = "0000" + dlDH.Millisecond.ToString();
-                                    sMilil = sMilil.Substring(sMilil.Length - 4, 4);
-                                    string sNomel = "FluxoRd_" + value.equipamento + dtl.ToString("yyyy-MM-dd") + value.periodoIni + "_" + value.periodoFim + "_"+ value.faixa.ToString()+ "_" + value.intervaloVel + ".json";
-                                    sNomel = sDir1 + Path.GetFileName(sNomel.Replace(":", "").Replace("\\", "/"));
-                                    Thread thEnvioE1 = new Thread(() => gravaArquivoJ(sNomel, sJson));
-                                    thEnvioE1.Priority = ThreadPriority.Normal;
-                                    thEnvioE1.IsBackground = true;
-                                    thEnvioE1.Start();
+                                    string sDir = ConfigurationManager.AppSettings["pathJson"] + "\\Logs\\";
+                                    DateTime dDH = DateTime.Now;
+                                    string sMili = "0000" + dDH.Millisecond.ToString();
+                                    sMili = sMili.Substring(sMili.Length - 4, 4);
+                                    string sNome = "FluxoRd_" + value.equipamento + dt.ToString("yyyy-MM-dd") + value.periodoIni + "_" + value.periodoFim + "_"+ value.faixa.ToString()+ "_" + value.intervaloVel + ".json";
+                                    sNome = sDir + Path.GetFileName(sNome.Replace(":", "").Replace("\\", "/"));
+                                    Thread thEnvioE = new Thread(() => gravaArquivoJ(sNome, sJson));
+                                    thEnvioE.Priority = ThreadPriority.Normal;
+                                    thEnvioE.IsBackground = true;
+                                    thEnvioE.Start();
                                 }
 
                                 if (bDebug) ValidaDados.checaLog("Sucesso: " + value.equipamento + "/" + value.faixa.ToString() + "/" + value.intervaloVel + "/" + value.periodoIni + "-" + value.periodoFim);
@@ -84,24 +84,24 @@ namespace webApiRestPro.Controllers
                             }
                             else
                             {
-                                sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + sRetEval1) + "}";
+                                sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + sRetRegistro) + "}";
                                 code = HttpStatusCode.BadRequest;
                                 ValidaDados.checaLog("Erro (BD): " + cmdBD.SError);
                                 ValidaDados.checaLog("Erro (Post): Erro Equipamento");
                                 if (bSalvaJsonErro)
                                 {
-                                    DateTime dtl = Convert.ToDateTime(value.data);
-                                    string sDir1 = ConfigurationManager.AppSettings["pathJson"] + "\\Logs\\";
-                                    DateTime dlDH = DateTime.Now;
-                                    string sMilil = "0000" + dlDH.Millisecond.ToString();
-                                    sMilil = sMilil.Substring(sMilil.Length - 4, 4);
-                                    string sNomel = "FluxoRd_" + value.equipamento + dtl.ToString("yyyy-MM-dd") + value.periodoIni + "_" + value.periodoFim + "_" + value.faixa.ToString() + "_" + value.intervaloVel + ".json";
-                                    sNomel = sDir1 + Path.GetFileName(sNomel.Replace(":", "").Replace("\\", "/"));
-                                    ValidaDados.checaLog("Json : " + sNomel);
-                                    Thread thEnvioE1 = new Thread(() => gravaArquivoJ(sNomel, sJson));
-                                    thEnvioE1.Priority = ThreadPriority.Normal;
-                                    thEnvioE1.IsBackground = true;
-                                    thEnvioE1.Start();
+                                    DateTime dt = Convert.ToDateTime(value.data);
+                                    string sDir = ConfigurationManager.AppSettings["pathJson"] + "\\Logs\\";
+                                    DateTime dDH = DateTime.Now;
+                                    string sMili = "0000" + dDH.Millisecond.ToString();
+                                    sMili = sMili.Substring(sMili.Length - 4, 4);
+                                    string sNome = "FluxoRd_" + value.equipamento + dt.ToString("yyyy-MM-dd") + value.periodoIni + "_" + value.periodoFim + "_" + value.faixa.ToString() + "_" + value.intervaloVel + ".json";
+                                    sNome = sDir + Path.GetFileName(sNome.Replace(":", "").Replace("\\", "/"));
+                                    ValidaDados.checaLog("Json : " + sNome);
+                                    Thread thEnvioE = new Thread(() => gravaArquivoJ(sNome, sJson));
+                                    thEnvioE.Priority = ThreadPriority.Normal;
+                                    thEnvioE.IsBackground = true;
+                                    thEnvioE.Start();
                                 }
                                 if (bDebug) ValidaDados.checaLog("Falha: " + value.equipamento + "/" + value.faixa.ToString() + "/" + value.intervaloVel + "/" + value.periodoIni + "-" + value.periodoFim);
                             }
@@ -116,17 +116,17 @@ namespace webApiRestPro.Controllers
                                 try
                                 {
                                     DateTime dt = Convert.ToDateTime(value.data);
-                                    string sDir1 = ConfigurationManager.AppSettings["pathJson"] + "\\Logs\\";
+                                    string sDir = ConfigurationManager.AppSettings["pathJson"] + "\\Logs\\";
                                     DateTime dDH = DateTime.Now;
                                     string sMili = "0000" + dDH.Millisecond.ToString();
                                     sMili = sMili.Substring(sMili.Length - 4, 4);
                                     string sNome = "FluxoRd_" + value.equipamento + dt.ToString("yyyy-MM-dd") + value.periodoIni + "_" + value.periodoFim + "_" + value.faixa.ToString() + "_" + value.intervaloVel + ".json";
-                                    sNome = sDir1 + Path.GetFileName(sNome.Replace(":", "").Replace("\\", "/"));
+                                    sNome = sDir + Path.GetFileName(sNome.Replace(":", "").Replace("\\", "/"));
                                     ValidaDados.checaLog("Json : " + sNome);
-                                    Thread thEnvioE1 = new Thread(() => gravaArquivoJ(sNome, sJson));
-                                    thEnvioE1.Priority = ThreadPriority.Normal;
-                                    thEnvioE1.IsBackground = true;
-                                    thEnvioE1.Start();
+                                    Thread thEnvioE = new Thread(() => gravaArquivoJ(sNome, sJson));
+                                    thEnvioE.Priority = ThreadPriority.Normal;
+                                    thEnvioE.IsBackground = true;
+                                    thEnvioE.Start();
 
                                 }
                                 catch { }
@@ -159,8 +159,8 @@ namespace webApiRestPro.Controllers
                 ValidaDados.checaLog("Erro (value): " + sJson);
             }
 
-            JObject objE1 = JObject.Parse(sRet);
-            return Request.CreateResponse(code, objE1);
+            obj = JObject.Parse(sRet);
+            return Request.CreateResponse(code, obj);
         }
 
 
@@ -175,10 +175,10 @@ namespace webApiRestPro.Controllers
                 catch { }
                 File.WriteAllText(sNome, sLista);
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
                 ValidaDados.checaLog("Erro (gravaArquivoJ): " + Path.GetFileName(sNome));
-                ValidaDados.checaLog("Erro (gravaArquivoJ): " + ex1.Message);
+                ValidaDados.checaLog("Erro (gravaArquivoJ): " + ex.Message);
             }
         }
 

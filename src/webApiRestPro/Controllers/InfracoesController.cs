@@ -26,7 +26,7 @@ namespace webApiRestPro.Controllers
         public async Task<HttpResponseMessage> Post([FromBody]Infracoes value)
         {
             string sRet = "";
-            HttpStatusCode code = new HttpStatusCode();
+            HttpStatusCode code = 0;
             JObject jobj ;
             byte[] bImagem;
             try
@@ -53,7 +53,7 @@ namespace webApiRestPro.Controllers
 
                             if (bDebug)
                                 ValidaDados.checaLog("Inicia Param: " + value.equipamento + "/" + value.faixa);
-                            string sRet1 = "";
+                            string sRetRegistro = "";
                             {
                                 // The "_" suffix makes GetDirectoryName return the folder holding
                                 // the PathInfracao prefix, so the per-equipment folder built next
@@ -74,7 +74,7 @@ namespace webApiRestPro.Controllers
                                     if (bCaminhoValido && !Directory.Exists(sNomeImagem))
                                         Directory.CreateDirectory(sNomeImagem);
                                 }
-                                catch (Exception ex1)
+                                catch (Exception ex)
                                 {
                                     code = HttpStatusCode.InternalServerError;
                                     sRet = "{\"codigo\":-1,\"mensagem\":\"Erro: Acesso I/O Negado\"}";
@@ -93,15 +93,15 @@ namespace webApiRestPro.Controllers
                                 // database is touched.
                                 bCaminhoValido = bCaminhoValido && dentroDaPasta(sPastaImagem, sNomeImagem);
                                 if (!bCaminhoValido)
-                                    sRet1 = "Dados Inválidos";
+                                    sRetRegistro = "Dados Inválidos";
 
                                 // Only the file name, not the full path, is stored with the
                                 // record. The record is registered before the image is written, so
                                 // a failed write still leaves a database row.
-                                if (bCaminhoValido && RegistraInfracoes(value, Path.GetFileName(sNomeImagem), ref sRet1))
+                                if (bCaminhoValido && RegistraInfracoes(value, Path.GetFileName(sNomeImagem), ref sRetRegistro))
                                 {
                                     if (bDebug)
-                                        ValidaDados.checaLog("Registro: " + sRet1);
+                                        ValidaDados.checaLog("Registro: " + sRetRegistro);
 
                                     // Convert.ToDateTime follows the server culture; a date or
                                     // time it cannot parse throws here and ends in the outer catch
@@ -128,7 +128,7 @@ namespace webApiRestPro.Controllers
                                     if (bSalva)
                                     {
                                         code = HttpStatusCode.OK;
-                                        sRet = "{\"codigo\":1,\"mensagem\":" + JsonConvert.ToString(sRet1) + "}";
+                                        sRet = "{\"codigo\":1,\"mensagem\":" + JsonConvert.ToString(sRetRegistro) + "}";
                                         if (bDebug)
                                             ValidaDados.checaLog("Imagem Salva:" + sNomeImagem);
 
@@ -163,7 +163,7 @@ namespace webApiRestPro.Controllers
                                         if (code != HttpStatusCode.ServiceUnavailable)
                                         {
                                             ValidaDados.checaLog("Envio: " + value.equipamento + "/" + value.faixa);
-                                            ValidaDados.checaLog("Retorno  : " + sRet1);
+                                            ValidaDados.checaLog("Retorno  : " + sRetRegistro);
                                             ValidaDados.checaLog("Erro : " + sLog);
                                             if (bSalvaJsonErro) 
                                             {
@@ -183,7 +183,7 @@ namespace webApiRestPro.Controllers
                                         else
                                         {
                                             ValidaDados.checaLog("Envio: " + value.equipamento + "/" + value.faixa);
-                                            ValidaDados.checaLog("Retorno  : " + sRet1);
+                                            ValidaDados.checaLog("Retorno  : " + sRetRegistro);
                                             ValidaDados.checaLog(sLog);
 
                                         }
@@ -212,15 +212,14 @@ namespace webApiRestPro.Controllers
                                     {
                                     }
 
-                                    bImg = new byte[1];
                                     bImg = null;
                                 }
                                 else
                                 {
                                     // Reached when a path check failed ("Dados Inválidos") or the
-                                    // database did not answer with OK; sRet1 then holds that text
+                                    // database did not answer with OK; sRetRegistro then holds that text
                                     // or the procedure's reply.
-                                    sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + sRet1) + "}";
+                                    sRet = "{\"codigo\":-1,\"mensagem\":" + JsonConvert.ToString("Erro: " + sRetRegistro) + "}";
                                     code = HttpStatusCode.BadRequest;
 
                                     ValidaDados.checaLog("Erro (BD): " + cmdBD.SError);
@@ -375,13 +374,13 @@ namespace webApiRestPro.Controllers
                     if (File.Exists(sFile)) File.Delete(sFile);
                     File.WriteAllBytes(sFile, Convert.FromBase64String(value.imagemBase64));
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
                     // Errors whose message contains "used" are not logged. If the failure came
                     // before sFile was set, sFile is empty and this write throws, which the outer
                     // catch swallows.
-                    if (!ex1.Message.Contains("used"))
-                        File.WriteAllText(sFile.Replace(".jpg", "_erro.txt"), ex1.Message);
+                    if (!ex.Message.Contains("used"))
+                        File.WriteAllText(sFile.Replace(".jpg", "_erro.txt"), ex.Message);
                 }
             }
             catch

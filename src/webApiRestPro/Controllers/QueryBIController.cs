@@ -124,8 +124,8 @@ namespace webApiRestPro.Controllers
 
             cmdBD.fechaConn();
 
-            JObject objE1 = JObject.Parse(sRet);
-            return Request.CreateResponse(code, objE1);
+            JObject obj = JObject.Parse(sRet);
+            return Request.CreateResponse(code, obj);
         }
 
         private HttpResponseMessage procPost(ConsultaBD value)

@@ -135,10 +135,10 @@ namespace webApiRestPro.Controllers
 
                                                 if (sTipo == "D") {
                                                     byte[] bjsonString = System.Text.Encoding.UTF8.GetBytes(jsonString);
-                                                    byte[] bjsonString2 = Compress(bjsonString);
-                                                    double dCompress = (double)bjsonString.Length / (double)bjsonString2.Length;
+                                                    byte[] bCompactado = Compress(bjsonString);
+                                                    double dCompress = (double)bjsonString.Length / (double)bCompactado.Length;
                                                     sCompress = Math.Round((100 - (100 / dCompress)), 2).ToString() + "%";
-                                                    jsonString = Convert.ToBase64String(bjsonString2);
+                                                    jsonString = Convert.ToBase64String(bCompactado);
                                                 }
                                                 else
                                                 { 
@@ -163,9 +163,9 @@ namespace webApiRestPro.Controllers
                                                 {
                                                     dts.WriteXml(mem, XmlWriteMode.WriteSchema);
                                                     byte[] bDS = mem.ToArray();
-                                                    byte[] bDS2 = Compress(bDS);
-                                                    jsonString = Convert.ToBase64String(bDS2);
-                                                    double dCompress = (double)bDS.Length / (double)bDS2.Length;
+                                                    byte[] bCompactado = Compress(bDS);
+                                                    jsonString = Convert.ToBase64String(bCompactado);
+                                                    double dCompress = (double)bDS.Length / (double)bCompactado.Length;
                                                     sCompress = Math.Round((100 - (100 / dCompress)), 2).ToString() + "%";
                                                 }
                                                 code = HttpStatusCode.OK;
@@ -184,9 +184,9 @@ namespace webApiRestPro.Controllers
                                 }
 
                                 if (sTipo == "E")
-                                    sRet = cmdBD.ExecmdProc(value.Consulta, value.Paramentros).ToString().Replace("Procedure", "Query"); 
+                                    sRet = cmdBD.ExecmdProc(value.Consulta, value.Paramentros).Replace("Procedure", "Query"); 
                                 if (sTipo == "V")
-                                    sRet = cmdBD.Exevalue(value.Consulta, value.Paramentros).ToString().Replace("Procedure", "Query");
+                                    sRet = cmdBD.Exevalue(value.Consulta, value.Paramentros).Replace("Procedure", "Query");
                             }
                             else
                             {

@@ -49,7 +49,7 @@ namespace webApiRestPro.Controllers
                             if (bDebug)
                                 ValidaDados.checaLog("Registrando: " + value.Camera.Numero.ToString() + "/" + value.Placa);
                             string sErro = null;
-                            if (IniciaParam(value, ref sErro)) { 
+                            if (RegistraLap(value, ref sErro)) { 
                                 sRet = "{\"codigo\":1,\"mensagem\":\"Movimento Registrado\"}";
                                 code =HttpStatusCode.OK;
                                 if (bDebug)
@@ -141,7 +141,7 @@ namespace webApiRestPro.Controllers
             }
         }
 
-        private Boolean IniciaParam(LapRadar value, ref string sErro)
+        private Boolean RegistraLap(LapRadar value, ref string sErro)
         {
             string sPar = "";
             try {
@@ -173,7 +173,7 @@ namespace webApiRestPro.Controllers
             catch (Exception e)
             {
                  sErro = e.Message;
-                 ValidaDados.checaLog("Erro (IniciaParam): Parametro = " + sPar);
+                 ValidaDados.checaLog("Erro (RegistraLap): Parametro = " + sPar);
                  return false;
             }
         }
