@@ -53,7 +53,7 @@ namespace ModuloRadar
         /// "images[0]", then posts it to sUrl plus "/" plus lane_key. Returns "1" or an "Erro: "
         /// message, and always sets code.
         /// </summary>
-        private string passage(string captime, string strPlate, byte[] imgagePath, string lane_key, ref HttpStatusCode code, string sTipo = "INDUCTIVE")
+        private string passage(string captime, string strPlate, byte[] bImagem, string lane_key, ref HttpStatusCode code, string sTipo = "INDUCTIVE")
         {
             try
             {
@@ -80,8 +80,7 @@ namespace ModuloRadar
                 ByteArrayContent baC = new ByteArrayContent(bDadosJson);
                 multipartContent.Add(baC, "passage", "passage");
 
-                byte[] _data = imgagePath;
-                ByteArrayContent ByteaC = new ByteArrayContent(_data);
+                ByteArrayContent ByteaC = new ByteArrayContent(bImagem);
 
                 ByteaC.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse("image/jpeg");
                 multipartContent.Add(ByteaC, "images[0]", "image");

@@ -36,13 +36,10 @@ namespace ModuloRadar
         {
             try
             {
-                string FilePath;
-
                 string NomeArq = "LogMw_" + DateTime.Now.ToString("yyyyMMdd") + ".txt";
                 string pathLog = ConfigurationManager.AppSettings["pathJson"] + "\\Logs\\";
                 if (!Directory.Exists(pathLog)) Directory.CreateDirectory(pathLog);
                 pathLog = pathLog + NomeArq;
-                FilePath = pathLog;
 
                 // Left-pads milliseconds to three digits, e.g. 7 becomes "0007" and then "007".
                 string sMilliSec = "000" + DateTime.Now.Millisecond.ToString();
@@ -51,7 +48,7 @@ namespace ModuloRadar
                 string saida = string.Format("{0:HH:mm:ss}", DateTime.Now) + "." + sMilliSec + " - " + sMsg;
 
                 //Grava log em txt
-                using (StreamWriter sw = new StreamWriter(FilePath, true, System.Text.Encoding.Default))
+                using (StreamWriter sw = new StreamWriter(pathLog, true, System.Text.Encoding.Default))
                 {
                     sw.WriteLine(saida);
                     sw.Close();
@@ -85,7 +82,7 @@ namespace ModuloRadar
 
 
                 string sPath = ConfigurationManager.AppSettings["OffLineMW"] + "\\OffLineMW\\";
-                bool enviOnline = ConfigurationManager.AppSettings["EnviOnline"].ToLower() == "true"; ;
+                bool enviOnline = ConfigurationManager.AppSettings["EnviOnline"].ToLower() == "true";
 
                 // Slot order 0 key, 1 time, 2 base64 image, 3 plate, 4 URL, 5 channel is the line
                 // order of the .flu file and is what gravaArquivo and the retry loop read back by

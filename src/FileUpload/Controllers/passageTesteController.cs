@@ -32,8 +32,8 @@ namespace FileUpload.Controllers
         /// </summary>
         public async System.Threading.Tasks.Task<HttpResponseMessage> Post()
         {
-            string sRet = "{" + " }";
-            HttpStatusCode code = new HttpStatusCode();
+            string sRet = "{ }";
+            HttpStatusCode code = 0;
             ValbetorJson valbetorJson = null;
             byte[] bImagem = null;
 

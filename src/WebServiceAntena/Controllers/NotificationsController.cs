@@ -56,9 +56,7 @@ namespace WebServiceAntena.Controllers
                 // verifica se existe TAG no Banco de Dados
                 if (conectaBd())
                 {
-                    DataSet dsRet = new DataSet();
-
-                    dsRet = cmdBD.Execsel("PPSeTag", tag);
+                    DataSet dsRet = cmdBD.Execsel("PPSeTag", tag);
                     if (cmdBD.SError == null)
                     {
                         // Utiliza uma DataTableReader para percorrer os resultados
@@ -71,7 +69,7 @@ namespace WebServiceAntena.Controllers
                             if (tag == xRet)
                             {
                                 // verifica se existe Antena no banco de dados
-                                string iAntena = cmdBD.Exevalue("PPSePontoAntena", antena);
+                                string sPontoAntena = cmdBD.Exevalue("PPSePontoAntena", antena);
                                 if (cmdBD.SError == null)
                                 {
                                     string sPRet = "'" + tag.Replace("'", "''") + "','" + registro.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss") + "'";
@@ -81,42 +79,42 @@ namespace WebServiceAntena.Controllers
                                         int iRet = int.Parse(sret);
                                         if (iRet >= intDtRegistroSeg || iRet == -1)
                                         {
-                                            if (iAntena != "-1")
+                                            if (sPontoAntena != "-1")
                                             {
-                                                sPRet = "'" + tag.ToString().Replace("'", "''") + "','" + iAntena + "','" + registro.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss") + "'";
+                                                sPRet = "'" + tag.Replace("'", "''") + "','" + sPontoAntena + "','" + registro.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss") + "'";
                                                 cmdBD.ExecmdProc("PPInsRegistros", sPRet);
                                                 if (cmdBD.SError != null)
                                                 {
-                                                    string sRetorno = ("PPInsRegistros: " + cmdBD.SError);
-                                                    return BadRequest(sRetorno.ToString());
+                                                    string sRetorno = "PPInsRegistros: " + cmdBD.SError;
+                                                    return BadRequest(sRetorno);
                                                 }
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        string sRetorno = ("PPSeDatRegistro: " + cmdBD.SError);
-                                        return BadRequest(sRetorno.ToString());
+                                        string sRetorno = "PPSeDatRegistro: " + cmdBD.SError;
+                                        return BadRequest(sRetorno);
                                     }
                                 }
                                 else
                                 {
-                                    string sRetorno = ("PPSePontoAntena: " + cmdBD.SError);
-                                    return BadRequest(sRetorno.ToString());
+                                    string sRetorno = "PPSePontoAntena: " + cmdBD.SError;
+                                    return BadRequest(sRetorno);
                                 }
                             }
                             return Ok();
                         }
                         else
                         {
-                            string sPRet = ("Nenhuma linha encontrada no DataTableReader");
-                            return BadRequest(sPRet.ToString());
+                            string sPRet = "Nenhuma linha encontrada no DataTableReader";
+                            return BadRequest(sPRet);
                         }
                     }
                     else
                     {
-                        string sPRet = ("PPSeTag: " + cmdBD.SError);
-                        return BadRequest(sPRet.ToString());
+                        string sPRet = "PPSeTag: " + cmdBD.SError;
+                        return BadRequest(sPRet);
                     }
                 }
                 else
@@ -127,7 +125,7 @@ namespace WebServiceAntena.Controllers
             }
             catch (Exception e)
             {
-                return BadRequest(e.Message.ToString());
+                return BadRequest(e.Message);
             }
 
             

@@ -170,8 +170,6 @@ namespace webApiRestPro.Controllers
                                 catch {};
 
 
-                                bytes = new byte[1];
-                                bytes = null;
                                 bytes = null;
                             }
                             else
@@ -253,7 +251,7 @@ namespace webApiRestPro.Controllers
             // sRet always has to be valid JSON here, otherwise Parse throws out of the action.
             obj = JObject.Parse(sRet);
 
-            return Request.CreateResponse(code, obj); ;
+            return Request.CreateResponse(code, obj);
         }
 
         /// <summary>
@@ -391,7 +389,7 @@ namespace webApiRestPro.Controllers
                 if (sKey == "")
                     ValidaDados.checaLog("Erro (LaneKey): KeyIndisponível = " + vParam);
 
-                return (sURL != "" && sKey != "");;
+                return (sURL != "" && sKey != "");
             }
             catch (Exception)
             {

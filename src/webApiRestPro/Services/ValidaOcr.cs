@@ -274,9 +274,7 @@ namespace webApiRestPro.Services
 
                 System.IO.File.WriteAllText(sNomeArquivoJson, JsonConvert.SerializeObject(value));
                 System.IO.File.WriteAllBytes(sNomeArquivoImg, bArq);
-                // The buffer reference is dropped once the image is written; the one-byte array
-                // assigned first is replaced at once.
-                bArq = new byte[1];
+                // The buffer reference is dropped once the image is written.
                 bArq = null;
             }
             catch (System.Exception ex)
@@ -327,8 +325,6 @@ namespace webApiRestPro.Services
             zip.Write(buffer, 0, buffer.Length);
             zip.Close();
             ms.Position = 0;
-
-            System.IO.MemoryStream outStream = new System.IO.MemoryStream();
 
             byte[] compressed = new byte[ms.Length];
             ms.Read(compressed, 0, compressed.Length);
@@ -468,7 +464,6 @@ namespace webApiRestPro.Services
 
                 System.IO.File.WriteAllText(sNomeArquivoJson, JsonConvert.SerializeObject(value));
                 System.IO.File.WriteAllBytes(sNomeArquivoImg, value.bImg);
-                value.bImg = new byte[1];
                 value.bImg = null;
                 
             }
