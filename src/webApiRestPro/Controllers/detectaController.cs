@@ -173,7 +173,7 @@ namespace webApiRestPro.Controllers
             catch (Exception e)
             {
                  sErro = e.Message;
-                 ValidaDados.checaLog("Erro (RegistraLap): Parametro = " + sPar);
+                 ValidaDados.checaLog("Erro (IniciaParam): Parametro = " + sPar);
                  return false;
             }
         }
